@@ -15,15 +15,28 @@ namespace Torvoza.Kingshop.Dal.Safe
         /// <summary>Writes one row to KS2_SafeLog; platformID -1 means no one platform.</summary>
         public void InsertSafeLog(string module, int platformID, string clientIP, string userNo, string userName, string logType, DateTime logTime, string url, string remark, string sqlText)
         {
+            Write("KS2_SafeLog", platformID, module, clientIP, userNo, userName, logType, logTime, url, remark, sqlText);
+        }
+
+        /// <summary>
+        /// Inserts one audit row into the table; the PlatformID column is written only when a
+        /// platform is given.
+        /// </summary>
+        internal static void Write(string tableName, int? platformID, string module, string clientIP, string userNo, string userName, string logType, DateTime logTime, string url, string remark, string sqlText)
+        {
             Database db = DatabaseService.NewDatabase();
-            string sql = "INSERT INTO KS2_SafeLog (Module, PlatformID, ClientIP, UserNo, UserName, LogType, LogTime, Url, Remark, SqlText)"
-                + " VALUES (@Module, @PlatformID, @ClientIP, @UserNo, @UserName, @LogType, @LogTime, @Url, @Remark, @SqlText)";
+            string platform = platformID.HasValue ? "PlatformID, " : "";
+            string sql = "INSERT INTO " + tableName + " (Module, " + platform + "ClientIP, UserNo, UserName, LogType, LogTime, Url, Remark, SqlText)"
+                + " VALUES (@Module, " + (platformID.HasValue ? "@PlatformID, " : "") + "@ClientIP, @UserNo, @UserName, @LogType, @LogTime, @Url, @Remark, @SqlText)";
             try
             {
                 using (DbCommand cmd = db.GetSqlStringCommand(sql))
                 {
                     db.AddInParameter(cmd, "Module", DbType.AnsiString, module);
-                    db.AddInParameter(cmd, "PlatformID", DbType.Int32, platformID);
+                    if (platformID.HasValue)
+                    {
+                        db.AddInParameter(cmd, "PlatformID", DbType.Int32, platformID.Value);
+                    }
                     db.AddInParameter(cmd, "ClientIP", DbType.AnsiString, clientIP);
                     db.AddInParameter(cmd, "UserNo", DbType.AnsiString, userNo);
                     db.AddInParameter(cmd, "UserName", DbType.AnsiString, userName);
@@ -37,7 +50,7 @@ namespace Torvoza.Kingshop.Dal.Safe
             }
             catch (Exception ex)
             {
-                Log.Instance.SaveLog("KS2_SafeLog(InsertSafeLog)", ex, sql);
+                Log.Instance.SaveLog("KS2_SafeLog(" + tableName + ")", ex, sql);
                 throw;
             }
         }
