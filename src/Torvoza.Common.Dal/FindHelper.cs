@@ -7,9 +7,12 @@ namespace Torvoza.Common.Dal
 {
     /// <summary>
     /// Builds a search's WHERE conditions and their parameters from a condition DataSet.
-    /// The condition DataSet holds one table whose first row carries the search: each column is a
-    /// condition, named as in AddCondition, and its value is what is searched for. A condition
-    /// whose column is missing, or whose value is null, DBNull or empty, adds no filter.
+    /// The condition DataSet holds one table (any name) whose first row carries the search; further
+    /// rows and tables are not read. Each column is a condition, named by AddCondition's
+    /// conditionName (not its fieldName; matched without regard to case), e.g. "Manual_ID",
+    /// "OrderStatusID" or "RetailOrderDateBegin", and its value, as text or of the column's type,
+    /// is what is searched for. A null DataSet, one without a table or row, a missing column, or a
+    /// null, DBNull or empty value adds no filter.
     /// </summary>
     public class FindHelper
     {
@@ -32,7 +35,8 @@ namespace Torvoza.Common.Dal
         }
 
         /// <summary>
-        /// Adds a LIKE filter on fieldName that finds the value anywhere in the field.
+        /// Adds a LIKE filter on fieldName that finds the value anywhere in the field (the
+        /// parameter's value is wrapped in %...%); callers pass "=" where they need an exact match.
         /// </summary>
         public void AddCondition(string conditionName, string fieldName, DbType dbType)
         {
@@ -41,7 +45,8 @@ namespace Torvoza.Common.Dal
 
         /// <summary>
         /// Adds " AND fieldName compareOperator @conditionname" (the name in lower case) and its
-        /// parameter when the condition set carries a value for conditionName.
+        /// parameter when the condition set carries a value for conditionName. With "LIKE" the
+        /// value is wrapped in %...%.
         /// </summary>
         public void AddCondition(string conditionName, string fieldName, DbType dbType, string compareOperator)
         {
