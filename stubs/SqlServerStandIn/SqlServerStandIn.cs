@@ -19,6 +19,8 @@ namespace SqlServerStandIn
         public CommandType CommandType { get; set; }
         /// <summary>Each parameter's name without "@" and the value it had when the command ran.</summary>
         public List<KeyValuePair<string, object>> Parameters { get; } = new List<KeyValuePair<string, object>>();
+        /// <summary>Each parameter's DbType, by its name without "@" (any case).</summary>
+        public Dictionary<string, DbType> DbTypes { get; } = new Dictionary<string, DbType>(StringComparer.OrdinalIgnoreCase);
         public bool InTransaction { get; set; }
 
         /// <summary>The value of the named parameter (name without "@").</summary>
@@ -127,6 +129,7 @@ namespace SqlServerStandIn
             foreach (DbParameter p in cmd.Parameters)
             {
                 rec.Parameters.Add(new KeyValuePair<string, object>(p.ParameterName.TrimStart('@'), p.Value));
+                rec.DbTypes[p.ParameterName.TrimStart('@')] = p.DbType;
             }
             Executed.Add(rec);
             Answer error = Match(MatchText(cmd), a => a.Error != null);
