@@ -204,7 +204,7 @@ namespace Torvoza.Kingshop.NewDal
 
                     // When the shop option IsIdenticalSKUSplit is off, one goods line (AutoID)
                     // must not be spread over more than one new order.
-                    bool isIdenticalSKUSplit = UstomConvert.ToBool(KS2_Commons.GetKSCustomerOptions(srid, "IsIdenticalSKUSplit"), false);
+                    bool isIdenticalSKUSplit = UstomConvert.ToBool(KS2_Commons.GetKSCustomerOptions(customerid, "IsIdenticalSKUSplit"), false);
 
                     if (!isIdenticalSKUSplit)
                     {
