@@ -426,7 +426,7 @@ namespace Torvoza.Kingshop.NewDal
                             drRetailOrderGoods["WebGoodsName"] = drGoodsHandSend["Goods_Name"];
                             drRetailOrderGoods["BarCode"] = drGoodsHandSend["SendBarcode"];
                             drRetailOrderGoods["Quantity"] = drGoodsHandSend["SendQuantity"];
-                            drRetailOrderGoods["UnitPrice"] = drGoodsHandSend["UnitPrice"];
+                            drRetailOrderGoods["Price"] = drGoodsHandSend["UnitPrice"];
                             drRetailOrderGoods["DiscountPrice"] = drGoodsHandSend["DiscountPrice"];
                             drRetailOrderGoods["Discount"] = drGoodsHandSend["Discount"];
                             drRetailOrderGoods["TotalFee"] = drGoodsHandSend["TotalFee"];
