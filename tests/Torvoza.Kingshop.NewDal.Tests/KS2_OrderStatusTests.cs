@@ -65,15 +65,13 @@ namespace Torvoza.Kingshop.NewDal.Tests
         [Fact]
         public void AFailingCommandIsLoggedWithItsSqlAndRethrown()
         {
-            string logFile = Path.Combine(AppContext.BaseDirectory, "Torvoza.log");
-            string marker = "FROM vKS2_OrderStatus";
-            long before = File.Exists(logFile) ? new FileInfo(logFile).Length : 0;
-            StandInFactory.AnswerError(marker, "Invalid object name 'vKS2_OrderStatus'.");
+            long before = LogLength();
+            StandInFactory.AnswerError("FROM vKS2_OrderStatus", "Invalid object name 'vKS2_OrderStatus'.");
 
             var ex = Assert.Throws<StandInException>(() => new KS2_OrderStatus().SelectByPlatformID(1));
 
             Assert.Equal("Invalid object name 'vKS2_OrderStatus'.", ex.Message);
-            string added = File.ReadAllText(logFile).Substring((int)before);
+            string added = LogSince(before);
             Assert.Contains("KS2_OrderStatus(SelectByPlatformID)", added);
             Assert.Contains("Invalid object name 'vKS2_OrderStatus'.", added);
             Assert.Contains("WHERE PlatformID = @PlatformID", added);

@@ -296,23 +296,16 @@ namespace Torvoza.Kingshop.NewDal.Tests
             StandInFactory.AnswerScalar("FROM Sorting where RetailOrderID=@RetailOrderID \n@RetailOrderID=O1", 1);
             StandInFactory.AnswerScalar("KS2_RetailOrder where RetailOrderID=@RetailOrderID \n@RetailOrderID=O2", 3);
 
-            string logFile = Path.Combine(AppContext.BaseDirectory, "Torvoza.log");
-            long before = File.Exists(logFile) ? new FileInfo(logFile).Length : 0;
+            long before = LogLength();
 
             string result = new KS2_RetailOrder().SaveGiftsInfo(GiftSet(10, ("O1", 1), ("O2", 1), ("O3", 1)), "gifter");
 
             Assert.Equal("添加成功，要求添加3行赠品，实际添加1行。", result);
             Assert.Equal(new object[] { "O3" }, Inserted("KS2_RetailOrderGoods"));
             Assert.Equal(new object[] { "O3" }, Inserted("KS2_RetailOrderQuantityLog"));
-            string added = Encoding.UTF8.GetString(File.ReadAllBytes(logFile).Skip((int)before).ToArray());
+            string added = LogSince(before);
             Assert.Contains("RetailOrderID:O1 有关联配货单", added);
             Assert.DoesNotContain("O2", added);
-            // Other tests read the log from a byte length as a char index, which multi-byte text
-            // left here would shift; so the log is cut back to what it was.
-            using (FileStream fs = new FileStream(logFile, FileMode.Open))
-            {
-                fs.SetLength(before);
-            }
         }
 
         [Fact]

@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Text;
 using SqlServerStandIn;
 using Xunit;
 
@@ -17,6 +19,21 @@ namespace Torvoza.Kingshop.NewDal.Tests
         {
             StandInFactory.Register();
             StandInFactory.Reset();
+        }
+
+        private static readonly string LogFile = Path.Combine(AppContext.BaseDirectory, "Torvoza.log");
+
+        /// <summary>The log file's length in bytes, to read what a test adds after it.</summary>
+        protected static long LogLength()
+        {
+            return File.Exists(LogFile) ? new FileInfo(LogFile).Length : 0;
+        }
+
+        /// <summary>What was written to the log after it had the given length.</summary>
+        protected static string LogSince(long before)
+        {
+            byte[] bytes = File.Exists(LogFile) ? File.ReadAllBytes(LogFile) : new byte[0];
+            return Encoding.UTF8.GetString(bytes, (int)before, bytes.Length - (int)before);
         }
 
         public void Dispose()

@@ -13,8 +13,6 @@ namespace Torvoza.Kingshop.NewDal.Tests
 {
     public class UpdateOrderTests : StandInTest
     {
-        private static readonly string LogFile = Path.Combine(AppContext.BaseDirectory, "Torvoza.log");
-
         private static DataSet OneTable(DataTable table)
         {
             DataSet ds = new DataSet();
@@ -25,17 +23,6 @@ namespace Torvoza.Kingshop.NewDal.Tests
         private static DataTable Order(string remark, string buyerNick)
         {
             return StandInFactory.Table("RetailOrderID,Remark,BuyerNick", new object[] { "R1", remark, buyerNick });
-        }
-
-        private static long LogLength()
-        {
-            return File.Exists(LogFile) ? new FileInfo(LogFile).Length : 0;
-        }
-
-        private static string LogSince(long before)
-        {
-            byte[] bytes = File.Exists(LogFile) ? File.ReadAllBytes(LogFile) : new byte[0];
-            return Encoding.UTF8.GetString(bytes, (int)before, bytes.Length - (int)before);
         }
 
         /// <summary>
