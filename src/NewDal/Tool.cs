@@ -43,7 +43,7 @@ namespace Torvoza.Kingshop.NewDal
         public static void CreateClusteredIndex(Database db, DbConnection conn, StringBuilder sql, string tableName, string columnName)
         {
             sql.Length = 0;
-            sql.Append("CREATE CLUSTERED INDEX [IX_" + tableName + "] ON [" + tableName + "] ([" + columnName + "])");
+            sql.Append(DatabaseService.IndexSql(tableName, columnName, "IX_" + tableName, true));
             DatabaseService.CreateIndex(db, conn, null, tableName, columnName, "IX_" + tableName, true);
         }
     }

@@ -89,8 +89,14 @@ namespace Torvoza.Core
         /// </summary>
         public static void CreateIndex(Database db, DbConnection conn, DbTransaction trans, string tableName, string columnNames, string indexName, bool isClustered)
         {
+            Execute(db, conn, trans, IndexSql(tableName, columnNames, indexName, isClustered), null);
+        }
+
+        /// <summary>The CREATE INDEX statement that CreateIndex runs.</summary>
+        internal static string IndexSql(string tableName, string columnNames, string indexName, bool isClustered)
+        {
             string columns = string.Join(", ", columnNames.Split(',').Select(c => "[" + c.Trim() + "]"));
-            Execute(db, conn, trans, "CREATE " + (isClustered ? "CLUSTERED" : "NONCLUSTERED") + " INDEX [" + indexName + "] ON [" + tableName + "] (" + columns + ")", null);
+            return "CREATE " + (isClustered ? "CLUSTERED" : "NONCLUSTERED") + " INDEX [" + indexName + "] ON [" + tableName + "] (" + columns + ")";
         }
 
         /// <summary>
