@@ -44,7 +44,7 @@ namespace Torvoza.Kingshop.NewDal
         public void DynamicUpdateRetailOrderByRetailOrderId(string json, string userNo, string retailOrderId = null, DataRow old = null)
         {
             var obj = JsonConvert.DeserializeObject(json) as JObject;
-            var _retailOrderId = UstomConvert.ToString(obj[@"RetailOrderId"]);
+            var _retailOrderId = UstomConvert.ToString(obj.GetValue(@"RetailOrderId", StringComparison.OrdinalIgnoreCase));
             if (string.IsNullOrEmpty(_retailOrderId))
             {
                 _retailOrderId = retailOrderId;

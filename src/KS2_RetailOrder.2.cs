@@ -227,7 +227,7 @@ namespace Torvoza.Kingshop.NewDal
             catch (Exception ex)
             {
                 Log.Instance.SaveLog("KS2_RetailOrder(UpdateGoodsInfo)", ex, sb.ToString());
-                if (trans != null)
+                if (trans != null && trans.Connection != null)
                 {
                     trans.Rollback();
                 }

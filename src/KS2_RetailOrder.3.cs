@@ -123,7 +123,7 @@ namespace Torvoza.Kingshop.NewDal
                     // Each distinct ID in the submitted rows becomes one new order.
                     DataTable dt = dv.ToTable(true, new string[] { "ID" });
                     // Empty input or no valid ID stops the work before a transaction is opened.
-                    if (!(dt.Rows.Count > 0)) { throw new Exception("未找到符合条件的拆分订单，请检查当前订单是否已删除，状态是否为未处理、未拆分、未合并"); }
+                    if (!(ds.Tables[0].Rows.Count > 0)) { throw new Exception("未找到符合条件的拆分订单，请检查当前订单是否已删除，状态是否为未处理、未拆分、未合并"); }
 
                     //开始事务
                     trans = conn.BeginTransaction();
@@ -399,9 +399,8 @@ namespace Torvoza.Kingshop.NewDal
                     else
                     {
                         // Removes the new orders just inserted for this original, while keeping a
-                        // row whose own RetailOrderID equals it. The transaction is then committed
-                        // and the error is raised after the commit, so the caller still gets an
-                        // exception.
+                        // row whose own RetailOrderID equals it. The transaction is then rolled
+                        // back, which undoes the inserts and this DELETE, and the error is raised.
                         sql.Length = 0;
                         sql.AppendLine("DELETE FROM  KS2_RetailOrder ");
                         sql.AppendLine("WHERE SplitRetailOrderID=@RetailOrderID ");
@@ -421,13 +420,12 @@ namespace Torvoza.Kingshop.NewDal
                     //保存当前单，修改保留原单E
 
                     //订单事务提交
-                    trans.Commit();
-                    // Cleared after the commit so a later error does not act on a finished
-                    // transaction.
+                    if (string.IsNullOrEmpty(errmsg)) { trans.Commit(); } else { trans.Rollback(); }
+                    // Cleared after the commit or rollback so a later error does not act on a
+                    // finished transaction.
                     trans = null;
 
-                    // This is thrown only after Commit, so the rollback of the inserted orders is
-                    // done by the DELETE above and not by the transaction.
+                    // This is thrown only after the rollback, so the inserted orders are gone.
                     if(!string.IsNullOrEmpty(errmsg)) { throw new Exception(errmsg); }
 
                     return true;

@@ -148,7 +148,7 @@ namespace Torvoza.Kingshop.NewDal
                     // for postage, so it must not be zero, and the check below returns before that
                     // happens.
                     DataTable dtSplitOrder = dvSplitOrder.ToTable(true, "ID");
-                    if (!(dtSplitOrder.Rows.Count > 0))
+                    if (!(dsSplitOrder.Tables[0].Rows.Count > 0))
                     {
                         result.Code = -2;
                         result.Message = "未找到符合条件的拆分订单，请检查当前订单是否已删除，状态是否为未处理、未拆分、未合并!";
@@ -626,9 +626,9 @@ namespace Torvoza.Kingshop.NewDal
                         {
                             // 删除拆分的订单
                             sbSql.Length = 0;
-                            // When the status check fails, the parts already inserted are deleted
-                            // and the original is kept. The transaction is still committed so the
-                            // deletion takes effect, and code 500 is returned.
+                            // When the status check fails, the original is kept and the
+                            // transaction is rolled back, which undoes the inserted parts and
+                            // this DELETE, and code 500 is returned.
                             sbSql.AppendLine("DELETE FROM  KS2_RetailOrder");
                             sbSql.AppendLine("WHERE SplitRetailOrderID=@RetailOrderID ");
                             sbSql.AppendLine("  AND RetailOrderID !=@RetailOrderID");
@@ -645,10 +645,10 @@ namespace Torvoza.Kingshop.NewDal
                             result.Code = 500;
                             result.Message = "当前拆分订单状态不为未处理、未拆分、未合并，不允许拆分！";
                         }
-                        transaction.Commit();
+                        if (dealNum == 0) { transaction.Commit(); } else { transaction.Rollback(); }
                         transaction = null;
                     }
-                    if (isJDSplit || isShuuSplit || isOMSSplit)
+                    if ((isJDSplit || isShuuSplit || isOMSSplit) && result.Code != 500)
                     {
                         // Code -1 tells the caller that the split is returned as JSON in Message
                         // for remote handling. For OMS, the parts are also already stored locally.

@@ -81,7 +81,7 @@ namespace Torvoza.Kingshop.NewDal
             decimal PaymentAmount = ConvertService.ConvertToDecimal(dtRetailOrder.Rows[0]["PaymentAmount"]);
             string buyerNo = dtRetailOrder.Rows[0]["BuyerNo"].ToString();
             string buyerNoStringIndex = dtRetailOrder.Rows[0]["BuyerNoStringIndex"].ToString();
-            string buyerOpenId = string.Empty;
+            string buyerOpenId = dtRetailOrder.Columns.Contains("BuyerOpenId") ? dtRetailOrder.Rows[0]["BuyerOpenId"].ToString() : string.Empty;
             string eOrderID = dtRetailOrder.Rows[0]["EOrderID"].ToString();
             // The log and the one-per-order check are keyed on EOrderID, so an order without one
             // uses its RetailOrderID instead.
@@ -353,12 +353,12 @@ namespace Torvoza.Kingshop.NewDal
                 sbSQL.AppendLine("                 FROM " + tbGoodsHandSendSetting + " CA ");
                 sbSQL.AppendLine("                 WHERE ISNULL(KS2_GoodsHandSendSetting.GroupName, '') = ISNULL(CA.GroupName, '')");
                 sbSQL.AppendLine("                 AND KS2_GoodsHandSendSetting.SendBarcode = CA.SendBarcode)");
-                // This statement also matches buy N get N rows and adds the setting's own
-                // SendQuantity. The next statement then adds the order-derived quantity to those
-                // same rows.
+                // This statement adds the setting's own SendQuantity to the other types. Buy N
+                // get N rows are left to the next statement, which adds the order-derived
+                // quantity.
                 sbSQL.AppendLine("    UPDATE KS2_GoodsHandSendSetting");
                 sbSQL.AppendLine("     SET GroupSentQuantity = ISNULL(GroupSentQuantity, 0) + SendQuantity");
-                sbSQL.AppendLine("     WHERE KS2_GoodsHandSendSetting.[Type] <> '买就送'");
+                sbSQL.AppendLine("     WHERE KS2_GoodsHandSendSetting.[Type] NOT IN ('买就送', '买N送N')");
                 sbSQL.AppendLine("     AND EXISTS(SELECT 1 FROM " + tbGoodsHandSendSetting + " CA WHERE KS2_GoodsHandSendSetting.ID = CA.ID)");
                 sbSQL.AppendLine("    UPDATE KS2_GoodsHandSendSetting");
                 sbSQL.AppendLine("     SET GroupSentQuantity = ISNULL(GroupSentQuantity, 0) + CA.SendQuantity");

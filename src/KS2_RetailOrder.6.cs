@@ -266,10 +266,10 @@ namespace Torvoza.Kingshop.NewDal
                 // TRUE or 1.
                 sbSql.AppendLine("     , CASE WHEN ISNULL((SELECT TOP 1 1 FROM KS2_Options CA WHERE CA.KSCustomer_ID=A.KSCustomer_ID AND CA.[Key]='KS2_NoPuReceiptAutoLockExchange' AND (CA.[Data]='TRUE' OR CA.[Data]='1')),0)=1 THEN 1 ELSE 0 END [IsLock]");
                 sbSql.AppendLine(",[KSCustomer_ID]" + ",[SellerWarehouseAddress]" + ",[SellerAlipayNo]" + ",[SellerRemark]" + ",[BuyerNo]" + ",[BuyerAlipayNo]" + ",[BuyerRemark]" + ",[BuyerEmail]" + ",");
-                // The amount adds up ChangeQty * DiscountPrice over every exchange row of the
-                // order, whatever its RenoticeID, and then adds this notice's post fee. For
-                // example, 2*50 + 1*30 plus a post fee of 10 gives 140.
-                sbSql.AppendLine("(SELECT SUM(ChangeQty * DiscountPrice) FROM KS2_RetailExchange k0 where k0.RetailOrderID = A.RetailOrderID) + ISNULL(B.PostFee, 0) AS PaymentAmount");
+                // The amount adds up ChangeQty * DiscountPrice over this notice's exchange rows
+                // that become goods below, and then adds its post fee. For example, 2*50 + 1*30
+                // plus a post fee of 10 gives 140.
+                sbSql.AppendLine("(SELECT SUM(ChangeQty * DiscountPrice) FROM KS2_RetailExchange k0 where k0.RetailOrderID = A.RetailOrderID AND k0.RenoticeID = @RenoticeID AND Len(RTrim(Isnull(k0.NewBarCode,''))) > 0 AND k0.ChangeQty > 0) + ISNULL(B.PostFee, 0) AS PaymentAmount");
                 // For each receiver field, the exchange row's value wins and the original order's
                 // value is used when it is null.
                 sbSql.AppendLine(",[PaymentTypeID]" + ",[AlipayTradeNo]" + ",B.LogisticsID"+",B.PostFee,[PayTime],Isnull(B.ReceiverName,A.ReceiverName) ReceiverName,");

@@ -347,10 +347,11 @@ namespace Torvoza.Kingshop.NewDal
                             // A bool is sent as a bit value.
                             db.AddInParameter(dbCommand, "Value", DbType.Boolean, value);
                             break;
-                        case "System.Float":
-                        case "System.Int32":
-                            // An int is sent as DbType.Single.
+                        case "System.Single":
                             db.AddInParameter(dbCommand, "Value", DbType.Single, value);
+                            break;
+                        case "System.Int32":
+                            db.AddInParameter(dbCommand, "Value", DbType.Int32, value);
                             break;
                         default:
                             // Every other type is sent as an ANSI string, and the server converts

@@ -575,9 +575,9 @@ namespace Torvoza.Kingshop.NewDal
                 //反算
                 sql.Length = 0;
                 // Lines are grouped by barcode, so two lines with the same barcode share one
-                // quantity and amount total. The largest quantity comes first, which leaves the
-                // smallest group as the last row.
-                sql.AppendLine("SELECT BarCode,SUM(Quantity) AS Quantity,SUM(Quantity*UnitPrice) AS Amount ");
+                // quantity and amount total and their average unit price. The largest quantity
+                // comes first, which leaves the smallest group as the last row.
+                sql.AppendLine("SELECT BarCode,SUM(Quantity) AS Quantity,SUM(Quantity*UnitPrice) AS Amount,SUM(Quantity*UnitPrice)/SUM(Quantity) AS UnitPrice ");
                 sql.AppendLine("FROM [" + tempTableName2 + "]");
                 sql.AppendLine("GROUP BY BarCode");
                 sql.AppendLine("ORDER BY SUM(Quantity) DESC");
@@ -586,21 +586,22 @@ namespace Torvoza.Kingshop.NewDal
                 {
                     dc.Connection = conn;
                     dc.Transaction = trans;
-                    Tool.ExecuteNonQueryForLog(dc);
+                    ds = db.ExecuteDataSet(dc);
                 }
                 // Goods total without freight. For example, a payment of 105.00 with 5.00 post fee
                 // leaves 100.00 to spread over the goods.
                 decimal totalFee = info.PaymentAmount - info.PostFee;//减去运费的金额
-                if (ds.Tables.Count > 0)
+                if (ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0)
                 {
                     //如果只有一个商品
                     if (ds.Tables[0].Rows.Count == 1)
                     {
                         // Single barcode: the price is cut by the gap between the list amount and
-                        // the goods total, spread over the quantity. For example, an amount of
-                        // 120.00, a goods total of 100.00 and a quantity of 2 give (120 − 100) / 2
-                        // = 10.00. A quantity of 0 throws DivideByZeroException.
-                        decimal _DiscountPrice = (Convert.ToDecimal(ds.Tables[0].Rows[0]["Amount"]) - totalFee) / Convert.ToInt32(ds.Tables[0].Rows[0]["Quantity"]);
+                        // the goods total, spread over the quantity. For example, a unit price of
+                        // 60.00, an amount of 120.00, a goods total of 100.00 and a quantity of 2
+                        // give 60 − (120 − 100) / 2 = 50.00. A quantity of 0 throws
+                        // DivideByZeroException.
+                        decimal _DiscountPrice = Convert.ToDecimal(ds.Tables[0].Rows[0]["UnitPrice"]) - (Convert.ToDecimal(ds.Tables[0].Rows[0]["Amount"]) - totalFee) / Convert.ToInt32(ds.Tables[0].Rows[0]["Quantity"]);
                         sql.Length = 0;
                         // No WHERE clause is needed because every staged row has the one barcode.
                         sql.AppendLine("UPDATE [" + tempTableName2 + "] ");
@@ -629,7 +630,7 @@ namespace Torvoza.Kingshop.NewDal
                             decimal feeNoTax = 0;//更新后单个商品价格
                             if (i == ds.Tables[0].Rows.Count - 1)//最后一个商品=总计-之前商品的总价
                             {
-                                feeNoTax = totalAmount - totalLastProductAmount;
+                                feeNoTax = totalFee - totalLastProductAmount;
                                 feeBalanceNew = Math.Round((feeNoTax) / Convert.ToInt32(dr["Quantity"]), 2);
                             }
                             else

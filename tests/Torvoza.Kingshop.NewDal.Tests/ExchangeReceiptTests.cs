@@ -48,6 +48,8 @@ namespace Torvoza.Kingshop.NewDal.Tests
             Assert.Equal("System", header["Operator"]);
             Assert.Equal("O0000000007", header["RetailOrderID"]);
             Assert.Equal("RN1", header["RenoticeID"]);
+            // The new order is paid for the goods it gets: this notice's lines with a new barcode and a quantity.
+            Assert.Contains("where k0.RetailOrderID = A.RetailOrderID AND k0.RenoticeID = @RenoticeID AND Len(RTrim(Isnull(k0.NewBarCode,''))) > 0 AND k0.ChangeQty > 0)", header.Text);
             var batch = One("INSERT INTO [KS2_RetailOrderGoods]");
             Assert.Contains(" SELECT 'O0000000042',[RetailOrderDate]", batch.Text);
             Assert.Contains("SELECT NEWID(),'O0000000042',[BarCode]", batch.Text);

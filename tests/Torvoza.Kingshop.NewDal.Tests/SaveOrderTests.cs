@@ -113,6 +113,8 @@ namespace Torvoza.Kingshop.NewDal.Tests
             StandInFactory.AnswerTables("SELECT C.Goods_Name", StandInFactory.Table("Goods_Name,SendBarcode,SendQuantity,UnitPrice,DiscountPrice,Discount,TotalFee,RefundID,Goods_No,ColorID,Long,Size",
                 new object[] { "Gift cup", "6900000000001", 1, 59m, 0, 0, 0, 0, "G9", "02", "", "F" }));
             DataSet ds = OrderSet(null);
+            ds.Tables["KS2_RetailOrder"].Columns.Add("BuyerOpenId");
+            ds.Tables["KS2_RetailOrder"].Rows[0]["BuyerOpenId"] = "open1";
 
             string id = new KS2_RetailOrder().Save(ds, "admin");
 
@@ -144,6 +146,9 @@ namespace Torvoza.Kingshop.NewDal.Tests
             Assert.Contains("FROM " + stock, gifts.Text);
             Assert.Equal("SHOP01", gifts["KSCustomerID"]);
             Assert.Equal("buyer1", gifts["BuyerNo"]);
+            Assert.Equal("open1", gifts["BuyerOpenId"]);
+            // A buy-N-get-N setting's counter is raised once, by the quantity sent for the order.
+            Assert.Contains("WHERE KS2_GoodsHandSendSetting.[Type] NOT IN ('买就送', '买N送N')", gifts.Text);
             Assert.Equal(199m, gifts["PaymentAmount"]);
             // The gift line is inserted with the order's lines, with its catalogue price.
             List<ExecutedCommand> lines = StandInFactory.Find("INSERT INTO [KS2_RetailOrderGoods]");

@@ -30,6 +30,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
             + "Long,OrderLabel,PriorityDelivery,ProblemDesc,QualityCheckFlag,RefundAmount,RefundApplyTime,RefundID,RefundReason,RefundStatus,Size,"
             + "SkuPropertiesName,WebBarcodeNum,WebGoodsName,WebGoodsNum";
         private const string SplitQuery = "SELECT distinct B.ID";
+        private const string PriceSummary = "SELECT BarCode,SUM(Quantity)";
 
         /// <summary>A table of object columns where only the given columns are filled, the rest DBNull.</summary>
         private static DataTable Wide(string columns, string given, params object[][] rows)
@@ -168,6 +169,21 @@ namespace Torvoza.Kingshop.NewDal.Tests
         }
 
         [Fact]
+        public void SplitRetailOrderWithResult_RefusesAnOrderNoLongerUnprocessedWhoseHeaderIsNotRead()
+        {
+            AnswerOrder();
+            StandInFactory.AnswerTables(SplitQuery, Wide(HeaderColumns, "ID"), Wide(GoodsColumns, "ID"),
+                StandInFactory.Table("AutoID,Quantity", new object[] { "A1", 2 }, new object[] { "A2", 1 }),
+                StandInFactory.Table("AutoID,Quantity", new object[] { "A1", 1 }, new object[] { "A1", 1 }, new object[] { "A2", 1 }));
+
+            Result result = new KS2_RetailOrder().SplitRetailOrderWithResult(Request(), "U01");
+
+            Assert.Equal(-2, result.Code);
+            Assert.StartsWith("未找到符合条件的拆分订单", result.Message);
+            AssertNothingWritten();
+        }
+
+        [Fact]
         public void SplitRetailOrderWithResult_RefusesMoreOrdersThanTheSplitNumLimit()
         {
             AnswerOrder();
@@ -196,11 +212,17 @@ namespace Torvoza.Kingshop.NewDal.Tests
             AssertNothingWritten();
         }
 
-        [Fact]
-        public void SplitRetailOrderWithResult_DeletesTheNewOrdersWhenTheRecheckFails()
+        [Theory]
+        [InlineData(null)]
+        [InlineData("6")]
+        public void SplitRetailOrderWithResult_RollsTheNewOrdersBackAndRefusesWhenTheRecheckFails(string accessThridPartType)
         {
             AnswerOrder();
             AllowIdenticalSkuSplit();
+            if (accessThridPartType != null)
+            {
+                StandInFactory.AnswerTables("FROM KS2_Customer WHERE", StandInFactory.Table("KSCustomer_ID,AccessThridPartType", new object[] { "SHOP1", accessThridPartType }));
+            }
             StandInFactory.AnswerScalar("(OperatorStatusID!=0 OR ISNULL(IsSplit,0) <> 0", 1);
 
             Result result = new KS2_RetailOrder().SplitRetailOrderWithResult(Request(), "U01");
@@ -213,7 +235,8 @@ namespace Torvoza.Kingshop.NewDal.Tests
             Assert.True(delete.InTransaction);
             Assert.Empty(StandInFactory.Find("SET IsSplit=1"));
             Assert.Empty(StandInFactory.Find("KS2_RetailOrderRemarkLog"));
-            Assert.Equal("COMMIT", StandInFactory.Executed.Last().Text);
+            Assert.Empty(StandInFactory.Find("COMMIT"));
+            Assert.Equal("ROLLBACK", StandInFactory.Executed.Last().Text);
         }
 
         [Fact]
@@ -246,7 +269,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
                 new object[] { "BarCode" }, new object[] { "Size" }, new object[] { "Quantity" }, new object[] { "UnitPrice" }));
             KS2_RetailOrderInfo info = new KS2_RetailOrderInfo
             {
-                KSCustomer_ID = "SHOP1", EOrderID = "E100", Warehouse_No = "W01", PostFee = 5m, PaymentAmount = 105m, SplitRetailOrderID = "R001",
+                KSCustomer_ID = "SHOP1", EOrderID = "E100", Warehouse_No = "W01", PostFee = 5m, PaymentAmount = 85m, SplitRetailOrderID = "R001",
                 KS2_RetailOrderGoods = new List<KS2_RetailOrderGoodsInfo>
                 {
                     new KS2_RetailOrderGoodsInfo { BarCode = "B1", Quantity = 2, UnitPrice = 30m },
@@ -254,14 +277,11 @@ namespace Torvoza.Kingshop.NewDal.Tests
                 },
                 PromotionDetails = new List<KS2_RetailOrderPromotion> { new KS2_RetailOrderPromotion { PromotionName = "Spring", DiscountAmount = "5" } },
             };
-            Database db = DatabaseService.NewDatabase();
+            // The goods total of 80.00 (paid 85.00 less 5.00 postage) against a list total of 100.00.
+            StandInFactory.AnswerTables(PriceSummary, StandInFactory.Table("BarCode,Quantity,Amount,UnitPrice",
+                new object[] { "B1", 2, 60m, 30m }, new object[] { "B2", 1, 40m, 40m }));
 
-            using (DbConnection conn = db.CreateConnection())
-            {
-                conn.Open();
-                DbTransaction trans = conn.BeginTransaction();
-                new KS2_RetailOrder().InsertByEntityForTransaction(db, conn, trans, info);
-            }
+            InsertOnTheCallersTransaction(info);
 
             Assert.Equal("O0000000042", info.RetailOrderID);
             Assert.Equal("O[0-9][0-9][0-9][0-9][0-9][0-9][0-9][0-9][0-9][0-9]", StandInFactory.Find("SELECT MAX([RetailOrderID])").Single()["Pattern"]);
@@ -270,7 +290,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
             Assert.Equal("SHOP1", header["KSCustomer_ID"]);
             Assert.Equal("E100", header["EOrderID"]);
             Assert.Equal(5m, header["PostFee"]);
-            Assert.Equal(105m, header["PaymentAmount"]);
+            Assert.Equal(85m, header["PaymentAmount"]);
             Assert.Equal("R001", header["SplitRetailOrderID"]);
             Assert.Equal("W01", header["InWarehouse_No"]);
             Assert.Equal("KS2_RetailOrderGoods", StandInFactory.Find("ORDER BY column_id").Single()["TableName"]);
@@ -282,6 +302,11 @@ namespace Torvoza.Kingshop.NewDal.Tests
             Assert.Equal(new object[] { "B1", "B2" }, staged.Select(c => c["BarCode"]));
             Assert.Equal(new object[] { 2, 1 }, staged.Select(c => c["Quantity"]));
             Assert.Single(StandInFactory.Find("FROM [" + staging + "] A LEFT JOIN Barcode B"));
+            Assert.Contains("SUM(Quantity*UnitPrice)/SUM(Quantity) AS UnitPrice", StandInFactory.Find(PriceSummary).Single().Text);
+            var prices = StandInFactory.Find("SET DiscountPrice=@DiscountPrice");
+            Assert.Equal(new object[] { "B1", "B2" }, prices.Select(c => c["BarCode"]));
+            Assert.Equal(new object[] { 24m, 32m }, prices.Select(c => c["DiscountPrice"]));
+            Assert.Equal(new object[] { 48m, 32m }, prices.Select(c => c["TotalFee"]));
             Assert.Equal("O0000000042", StandInFactory.Find("INSERT INTO [KS2_RetailOrderGoods]").Single()["RetailOrderID"]);
             var promotion = StandInFactory.Find("INSERT INTO [KS2_RetailOrderPromotion]").Single();
             Assert.Equal("O0000000042", promotion["RetailOrderID"]);
@@ -290,6 +315,35 @@ namespace Torvoza.Kingshop.NewDal.Tests
             Assert.All(StandInFactory.Executed.Where(c => c.Text.Contains("RetailOrder") || c.Text.Contains("[##")), c => Assert.True(c.InTransaction));
             Assert.Empty(StandInFactory.Find("COMMIT"));
             Assert.Empty(StandInFactory.Find("ROLLBACK"));
+        }
+
+        [Fact]
+        public void InsertByEntityForTransaction_PricesASingleBarcodeAtItsUnitPriceLessTheDiscountPerUnit()
+        {
+            StandInFactory.AnswerTables(PriceSummary, StandInFactory.Table("BarCode,Quantity,Amount,UnitPrice", new object[] { "B1", 2, 60m, 30m }));
+            KS2_RetailOrderInfo info = new KS2_RetailOrderInfo
+            {
+                KSCustomer_ID = "SHOP1", PostFee = 5m, PaymentAmount = 55m,
+                KS2_RetailOrderGoods = new List<KS2_RetailOrderGoodsInfo> { new KS2_RetailOrderGoodsInfo { BarCode = "B1", Quantity = 2, UnitPrice = 30m } },
+                PromotionDetails = new List<KS2_RetailOrderPromotion>(),
+            };
+
+            InsertOnTheCallersTransaction(info);
+
+            var price = StandInFactory.Find("SET DiscountPrice=@DiscountPrice").Single();
+            Assert.Equal(25m, Convert.ToDecimal(price["DiscountPrice"]));
+            Assert.Equal(50m, price["TotalFee"]);
+        }
+
+        private static void InsertOnTheCallersTransaction(KS2_RetailOrderInfo info)
+        {
+            Database db = DatabaseService.NewDatabase();
+            using (DbConnection conn = db.CreateConnection())
+            {
+                conn.Open();
+                DbTransaction trans = conn.BeginTransaction();
+                new KS2_RetailOrder().InsertByEntityForTransaction(db, conn, trans, info);
+            }
         }
     }
 }
