@@ -203,8 +203,8 @@ namespace Torvoza.Kingshop.NewDal
                         model.LogisticsID = dataRow["LogisticsID"].ToString();
                         model.ForbiddingDelivery = RSCore.ConvertService.ConvertToInt(dataRow["ForbiddingDelivery"]);
                         model.OrderType = ConvertToInt(dataRow["OrderType"]);
-                        model.SendLimitDate = UstomConvert.ToDateTimeOrNull(dataRow["SendLimitDate"]);
-                        model.DeliveryMode = UstomConvert.ToInt16OrNull(dataRow["DeliveryMode"]);
+                        model.SendLimitDate = CustomConvert.ToDateTimeOrNull(dataRow["SendLimitDate"]);
+                        model.DeliveryMode = CustomConvert.ToInt16OrNull(dataRow["DeliveryMode"]);
                         model.BuyerOpenId = dataRow["BuyerOpenId"].ToString();
                         model.ParentEOrderID = dataRow["ParentEOrderID"].ToString();
                         model.IsRestore = RSCore.ConvertService.ConvertToBool(dataRow["IsRestore"]);

@@ -204,7 +204,7 @@ namespace Torvoza.Kingshop.NewDal
 
                     // When the shop option IsIdenticalSKUSplit is off, one goods line (AutoID)
                     // must not be spread over more than one new order.
-                    bool isIdenticalSKUSplit = UstomConvert.ToBool(KS2_Commons.GetKSCustomerOptions(customerid, "IsIdenticalSKUSplit"), false);
+                    bool isIdenticalSKUSplit = CustomConvert.ToBool(KS2_Commons.GetKSCustomerOptions(customerid, "IsIdenticalSKUSplit"), false);
 
                     if (!isIdenticalSKUSplit)
                     {
@@ -399,7 +399,7 @@ namespace Torvoza.Kingshop.NewDal
                         info.ForbiddingDelivery = ConvertService.ConvertToInt(drorder["ForbiddingDelivery"]);
                         info.OrderType = ConvertToInt(drorder["OrderType"]);
 
-                        info.VerificationCode = UstomConvert.ToString<object>(drorder["VerificationCode"], null);
+                        info.VerificationCode = CustomConvert.ToString<object>(drorder["VerificationCode"], null);
                         info.FenXiaoMan = drorder["FenXiaoMan"].ToString();
                         info.SecondFenXiaoMan = drorder["SecondFenXiaoMan"].ToString();
                         List<KS2_RetailOrderGoodsInfo> listGoods = new List<KS2_RetailOrderGoodsInfo>();
@@ -490,9 +490,9 @@ namespace Torvoza.Kingshop.NewDal
                         }
 
                         info.OAID = ConvertService.ConvertToString(drorder["OAID"]);
-                        info.SendLimitDate = UstomConvert.ToDateTimeOrNull(drorder["SendLimitDate"]);
+                        info.SendLimitDate = CustomConvert.ToDateTimeOrNull(drorder["SendLimitDate"]);
 
-                        info.DeliveryMode = (int?)UstomConvert.ToInt16OrNull(drorder["DeliveryMode"]);
+                        info.DeliveryMode = (int?)CustomConvert.ToInt16OrNull(drorder["DeliveryMode"]);
                         info.BuyerOpenId = drorder["BuyerOpenId"].ToString();
                         info.ParentEOrderID = drorder["ParentEOrderID"].ToString();
                         info.IsRestore = ConvertService.ConvertToBool(drorder["IsRestore"]);

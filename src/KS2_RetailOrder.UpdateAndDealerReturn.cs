@@ -44,7 +44,7 @@ namespace Torvoza.Kingshop.NewDal
         public void DynamicUpdateRetailOrderByRetailOrderId(string json, string userNo, string retailOrderId = null, DataRow old = null)
         {
             var obj = JsonConvert.DeserializeObject(json) as JObject;
-            var _retailOrderId = UstomConvert.ToString(obj.GetValue(@"RetailOrderId", StringComparison.OrdinalIgnoreCase));
+            var _retailOrderId = CustomConvert.ToString(obj.GetValue(@"RetailOrderId", StringComparison.OrdinalIgnoreCase));
             if (string.IsNullOrEmpty(_retailOrderId))
             {
                 _retailOrderId = retailOrderId;
@@ -84,7 +84,7 @@ namespace Torvoza.Kingshop.NewDal
                         // This is where a key that is not a column of the row fails, before any
                         // SQL runs. A log row is written only when the value really changes,
                         // compared as strings.
-                        if (UstomConvert.ToString(old[item.Key]) != UstomConvert.ToString(item.Value))
+                        if (CustomConvert.ToString(old[item.Key]) != CustomConvert.ToString(item.Value))
                         {
                             DataRow nr = dt.NewRow();
                             nr[FIELD_RETAILORDERID] = _retailOrderId;

@@ -4,10 +4,9 @@ using System.Globalization;
 namespace Torvoza.Kingshop.Commons
 {
     /// <summary>
-    /// Converters that fall back to a default or to null instead of throwing (the name is
-    /// probably a typo of "CustomConvert"; callers spell it this way).
+    /// Converters that fall back to a default or to null instead of throwing.
     /// </summary>
-    public static class UstomConvert
+    public static class CustomConvert
     {
         /// <summary>
         /// The value as text, "" for null or DBNull. A Json.NET JValue gives its plain value
