@@ -541,7 +541,7 @@ namespace Torvoza.Kingshop.NewDal
 
             string UseStockTableName = string.Empty;
             bool enableAni = false;
-            string ErrorShort = "";
+            string tbRetailOrderGoods = "";
             try
             {
                 // A new order gets its number before anything is written, and the number is copied
@@ -650,7 +650,7 @@ namespace Torvoza.Kingshop.NewDal
                             // The goods lines are copied into a temp table on the same connection,
                             // before the transaction starts. Its name is handed to the gift
                             // routine.
-                            ErrorShort = Torvoza.Core.DatabaseService.DataTableToSqlTmpTable(db, cnn, ds.Tables[TABLE_KS2_RetailOrderGOODS]);
+                            tbRetailOrderGoods = Torvoza.Core.DatabaseService.DataTableToSqlTmpTable(db, cnn, ds.Tables[TABLE_KS2_RetailOrderGOODS]);
                         }
                     }
                 }
@@ -662,7 +662,7 @@ namespace Torvoza.Kingshop.NewDal
                 {
                     // Gifts are added before the updates below, so any gift rows in the goods
                     // table are inserted with the other lines.
-                    RetailOrderGoodsAddGifts(db, cnn, tran, retailOrderID, ErrorShort, UseStockTableName, ds.Tables[TABLE_KS2_RetailOrder], ds.Tables[TABLE_KS2_RetailOrderGOODS]);//添赠处理
+                    RetailOrderGoodsAddGifts(db, cnn, tran, retailOrderID, tbRetailOrderGoods, UseStockTableName, ds.Tables[TABLE_KS2_RetailOrder], ds.Tables[TABLE_KS2_RetailOrderGOODS]);//添赠处理
                 }
 
 
