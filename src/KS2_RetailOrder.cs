@@ -709,8 +709,8 @@ namespace Torvoza.Kingshop.NewDal
                 }
                 // The header rows are copied to a temp table within the transaction, and logistics
                 // product codes are updated from it.
-                string needUpdateSql = Torvoza.Common.Dal.SqlBulk.DataTableToSqlTmpTable(db, cnn, tran, ds.Tables[TABLE_KS2_RetailOrder]);
-                UpdateLogisticsProductCode(db, cnn, tran, sbSql, needUpdateSql, false);
+                string tbRetailOrder = Torvoza.Common.Dal.SqlBulk.DataTableToSqlTmpTable(db, cnn, tran, ds.Tables[TABLE_KS2_RetailOrder]);
+                UpdateLogisticsProductCode(db, cnn, tran, sbSql, tbRetailOrder, false);
 
                 tran.Commit();
                 // Clearing the transaction after the commit keeps the catch block from calling
