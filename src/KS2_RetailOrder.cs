@@ -500,8 +500,7 @@ namespace Torvoza.Kingshop.NewDal
 
                 // Sizes are pivoted from rows into columns after the quantities are filled in, so
                 // the pivoted table carries the received values.
-                string ReturnTB = Torvoza.Common.Dal.Commons.ConvertSizeRowToCol(db, conn, TBRenotice);
-                return ReturnTB;
+                return Torvoza.Common.Dal.Commons.ConvertSizeRowToCol(db, conn, TBRenotice);
             }
             catch (System.Exception ex)
             {
