@@ -204,40 +204,40 @@ namespace Torvoza.Kingshop.NewDal
         /// Returns 0 for null, DBNull, text that is not a number, and values outside -32768 to
         /// 32767, because conversion goes through Int16. For example, 40000 gives 0.
         /// </summary>
-        private int ConvertToInt(object oj)
+        private int ConvertToInt(object value)
         {
-            int a = 0;
+            int result = 0;
             try
             {
                 // Convert.ToInt16 rounds fractional input to the nearest even, so 2.5 becomes 2
                 // and 3.5 becomes 4.
-                a = System.Convert.ToInt16(oj);
+                result = System.Convert.ToInt16(value);
             }
             catch
             {
-                a = 0;
+                result = 0;
             }
 
-            return a;
+            return result;
         }
 
         /// <summary>
         /// Returns 0 when conversion fails. For example, "abc" or DBNull gives 0, while null also
         /// gives 0 because Convert.ToDecimal(null) returns 0.
         /// </summary>
-        private decimal ConvertToDecimal(object oj)
+        private decimal ConvertToDecimal(object value)
         {
-            decimal a = 0;
+            decimal result = 0;
             try
             {
-                a = System.Convert.ToDecimal(oj);
+                result = System.Convert.ToDecimal(value);
             }
             catch
             {
-                a = 0;
+                result = 0;
             }
 
-            return a;
+            return result;
         }
 
 
@@ -246,38 +246,38 @@ namespace Torvoza.Kingshop.NewDal
         /// date". Null yields DateTime.MinValue rather than that date, because
         /// Convert.ToDateTime(null) does not throw.
         /// </summary>
-        private DateTime ConvertToDateTime(object oj)
+        private DateTime ConvertToDateTime(object value)
         {
-            DateTime a;
+            DateTime result;
             try
             {
-                a = System.Convert.ToDateTime(oj);
+                result = System.Convert.ToDateTime(value);
             }
             catch
             {
-                a = System.Convert.ToDateTime("1900-01-01");
+                result = System.Convert.ToDateTime("1900-01-01");
             }
 
-            return a;
+            return result;
         }
 
         /// <summary>
         /// Null and DBNull become an empty string. Other values are converted with their ToString
         /// and trimmed, so "  A1 " becomes "A1".
         /// </summary>
-        private string ConvertToString(object oj)
+        private string ConvertToString(object value)
         {
-            string a = "";
+            string result = "";
             try
             {
-                a = System.Convert.ToString(oj).Trim();
+                result = System.Convert.ToString(value).Trim();
             }
             catch
             {
-                a = "";
+                result = "";
             }
 
-            return a;
+            return result;
         }
 
         /// <summary>
