@@ -328,9 +328,7 @@ namespace Torvoza.Kingshop.NewDal
 
                 // The result is the table name returned here, not t_renortable, so callers must
                 // read from this name.
-                string t_renortable2 = Torvoza.Common.Dal.Commons.ConvertSizeRowToCol(db, conn, Convert.ToString(t_renortable));
-              
-                return t_renortable2;
+                return Torvoza.Common.Dal.Commons.ConvertSizeRowToCol(db, conn, t_renortable);
             }
             catch (Exception ex)
             {
