@@ -294,14 +294,14 @@ namespace Torvoza.Kingshop.NewDal
                 // straight after C.Long and read from RenoticeDetail.
                 var str_goods_size_col_str = Torvoza.Common.Dal.Commons.GetListSizeString(0, "C.", false);
 
-                string t_renortable = Torvoza.Core.DatabaseService.NewTempTableName();
+                string renoticeTable = Torvoza.Core.DatabaseService.NewTempTableName();
                 SQL.Length = 0;
                 // TOP 0 with SELECT ... INTO creates the temp table from the column list and its
                 // source types but copies no rows.
                 SQL.AppendLine("SELECT TOP 0 A.RetailOrderID,A.RenoticeID, A.Esti_Date, A.Remark, B.Goods_No, E.Goods_Name, C.ColorID, C.Long, " + str_goods_size_col_str);
                 SQL.AppendLine("     , E.UnitPrice, B.Discount, B.BalancePrice");
                 SQL.AppendLine("     , D.Warehouse_No, F.Warehouse_Na, D.Receipt_Date, D.PuReceiptID");
-                SQL.AppendLine(" INTO [" + t_renortable + "]");
+                SQL.AppendLine(" INTO [" + renoticeTable + "]");
                 SQL.AppendLine(" FROM Renotice A INNER JOIN RenoticeGoods B ON A.RenoticeID = B.RenoticeID");
                 SQL.AppendLine("                 INNER JOIN RenoticeDetail C ON B.RenoticeGoodsID = C.RenoticeGoodsID");
                 // PuReceipt is a LEFT JOIN, so a renotice with no receipt still yields a row, with
@@ -326,9 +326,9 @@ namespace Torvoza.Kingshop.NewDal
                     cmd.ExecuteNonQuery();
                 }
 
-                // The result is the table name returned here, not t_renortable, so callers must
+                // The result is the table name returned here, not renoticeTable, so callers must
                 // read from this name.
-                return Torvoza.Common.Dal.Commons.ConvertSizeRowToCol(db, conn, t_renortable);
+                return Torvoza.Common.Dal.Commons.ConvertSizeRowToCol(db, conn, renoticeTable);
             }
             catch (Exception ex)
             {
