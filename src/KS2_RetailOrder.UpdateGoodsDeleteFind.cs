@@ -181,7 +181,7 @@ namespace Torvoza.Kingshop.NewDal
         {
             DbTransaction trans = null;
             DbConnection conn = null;
-            DbCommand cmdQty = null;
+            DbCommand cmdGoods = null;
 
             StringBuilder sb = new StringBuilder();
             try
@@ -200,16 +200,16 @@ namespace Torvoza.Kingshop.NewDal
                     // another order from changing that order.
                     sb.AppendLine("WHERE A.RetailOrderID=@RetailOrderID");
 
-                    using (cmdQty = db.GetSqlStringCommand(sb.ToString()))
+                    using (cmdGoods = db.GetSqlStringCommand(sb.ToString()))
                     {
                         // The transaction starts only after the temp table exists, so the
                         // temp-table load is not rolled back with it.
                         trans = conn.BeginTransaction();
-                        cmdQty.Connection = conn;
-                        cmdQty.Transaction = trans;
-                        db.AddInParameter(cmdQty, FIELD_RETAILORDERID, DbType.AnsiString, RetailOrderID);
+                        cmdGoods.Connection = conn;
+                        cmdGoods.Transaction = trans;
+                        db.AddInParameter(cmdGoods, FIELD_RETAILORDERID, DbType.AnsiString, RetailOrderID);
 
-                        cmdQty.ExecuteNonQuery();
+                        cmdGoods.ExecuteNonQuery();
                     }
 
                     #region 更新零售单商品数量调整明细
