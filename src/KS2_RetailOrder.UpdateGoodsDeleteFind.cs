@@ -407,10 +407,10 @@ namespace Torvoza.Kingshop.NewDal
                 {
                     db.AddInParameter(cmd, FIELD_RETAILORDERID, DbType.AnsiString, retailOrderID);
                     db.AddInParameter(cmd, "UserNo", DbType.AnsiString, userNo);
-                    int cout = db.ExecuteNonQuery(cmd);
+                    int affectedRows = db.ExecuteNonQuery(cmd);
                     // ExecuteNonQuery reports affected rows summed over the batch, and -1 when no
                     // counted row change happens, so the SELECT -1 branch shows up here as -1.
-                    if (cout == -1)
+                    if (affectedRows == -1)
                     {
                         result.Code = -2;
                         result.Message = "零售订单【" + retailOrderID + "】不存在或者状态不是未处理";
