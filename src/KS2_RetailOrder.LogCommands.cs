@@ -204,40 +204,40 @@ namespace Torvoza.Kingshop.NewDal
         /// Returns 0 for null, DBNull, text that is not a number, and values outside -32768 to
         /// 32767, because conversion goes through Int16. For example, 40000 gives 0.
         /// </summary>
-        private int ConvertToInt(object oj)
+        private int ConvertToInt(object value)
         {
-            int a = 0;
+            int result = 0;
             try
             {
                 // Convert.ToInt16 rounds fractional input to the nearest even, so 2.5 becomes 2
                 // and 3.5 becomes 4.
-                a = System.Convert.ToInt16(oj);
+                result = System.Convert.ToInt16(value);
             }
             catch
             {
-                a = 0;
+                result = 0;
             }
 
-            return a;
+            return result;
         }
 
         /// <summary>
         /// Returns 0 when conversion fails. For example, "abc" or DBNull gives 0, while null also
         /// gives 0 because Convert.ToDecimal(null) returns 0.
         /// </summary>
-        private decimal ConvertToDecimal(object oj)
+        private decimal ConvertToDecimal(object value)
         {
-            decimal a = 0;
+            decimal result = 0;
             try
             {
-                a = System.Convert.ToDecimal(oj);
+                result = System.Convert.ToDecimal(value);
             }
             catch
             {
-                a = 0;
+                result = 0;
             }
 
-            return a;
+            return result;
         }
 
 
@@ -246,38 +246,38 @@ namespace Torvoza.Kingshop.NewDal
         /// date". Null yields DateTime.MinValue rather than that date, because
         /// Convert.ToDateTime(null) does not throw.
         /// </summary>
-        private DateTime ConvertToDateTime(object oj)
+        private DateTime ConvertToDateTime(object value)
         {
-            DateTime a;
+            DateTime result;
             try
             {
-                a = System.Convert.ToDateTime(oj);
+                result = System.Convert.ToDateTime(value);
             }
             catch
             {
-                a = System.Convert.ToDateTime("1900-01-01");
+                result = System.Convert.ToDateTime("1900-01-01");
             }
 
-            return a;
+            return result;
         }
 
         /// <summary>
         /// Null and DBNull become an empty string. Other values are converted with their ToString
         /// and trimmed, so "  A1 " becomes "A1".
         /// </summary>
-        private string ConvertToString(object oj)
+        private string ConvertToString(object value)
         {
-            string a = "";
+            string result = "";
             try
             {
-                a = System.Convert.ToString(oj).Trim();
+                result = System.Convert.ToString(value).Trim();
             }
             catch
             {
-                a = "";
+                result = "";
             }
 
-            return a;
+            return result;
         }
 
         /// <summary>
@@ -294,14 +294,14 @@ namespace Torvoza.Kingshop.NewDal
                 // straight after C.Long and read from RenoticeDetail.
                 var str_goods_size_col_str = Torvoza.Common.Dal.Commons.GetListSizeString(0, "C.", false);
 
-                string t_renortable = Torvoza.Core.DatabaseService.NewTempTableName();
+                string renoticeTable = Torvoza.Core.DatabaseService.NewTempTableName();
                 SQL.Length = 0;
                 // TOP 0 with SELECT ... INTO creates the temp table from the column list and its
                 // source types but copies no rows.
                 SQL.AppendLine("SELECT TOP 0 A.RetailOrderID,A.RenoticeID, A.Esti_Date, A.Remark, B.Goods_No, E.Goods_Name, C.ColorID, C.Long, " + str_goods_size_col_str);
                 SQL.AppendLine("     , E.UnitPrice, B.Discount, B.BalancePrice");
                 SQL.AppendLine("     , D.Warehouse_No, F.Warehouse_Na, D.Receipt_Date, D.PuReceiptID");
-                SQL.AppendLine(" INTO [" + t_renortable + "]");
+                SQL.AppendLine(" INTO [" + renoticeTable + "]");
                 SQL.AppendLine(" FROM Renotice A INNER JOIN RenoticeGoods B ON A.RenoticeID = B.RenoticeID");
                 SQL.AppendLine("                 INNER JOIN RenoticeDetail C ON B.RenoticeGoodsID = C.RenoticeGoodsID");
                 // PuReceipt is a LEFT JOIN, so a renotice with no receipt still yields a row, with
@@ -326,11 +326,9 @@ namespace Torvoza.Kingshop.NewDal
                     cmd.ExecuteNonQuery();
                 }
 
-                // The result is the table name returned here, not t_renortable, so callers must
+                // The result is the table name returned here, not renoticeTable, so callers must
                 // read from this name.
-                string t_renortable2 = Torvoza.Common.Dal.Commons.ConvertSizeRowToCol(db, conn, Convert.ToString(t_renortable));
-              
-                return t_renortable2;
+                return Torvoza.Common.Dal.Commons.ConvertSizeRowToCol(db, conn, renoticeTable);
             }
             catch (Exception ex)
             {

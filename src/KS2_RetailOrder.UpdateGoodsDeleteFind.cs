@@ -181,7 +181,7 @@ namespace Torvoza.Kingshop.NewDal
         {
             DbTransaction trans = null;
             DbConnection conn = null;
-            DbCommand cmdQty = null;
+            DbCommand cmdGoods = null;
 
             StringBuilder sb = new StringBuilder();
             try
@@ -200,16 +200,16 @@ namespace Torvoza.Kingshop.NewDal
                     // another order from changing that order.
                     sb.AppendLine("WHERE A.RetailOrderID=@RetailOrderID");
 
-                    using (cmdQty = db.GetSqlStringCommand(sb.ToString()))
+                    using (cmdGoods = db.GetSqlStringCommand(sb.ToString()))
                     {
                         // The transaction starts only after the temp table exists, so the
                         // temp-table load is not rolled back with it.
                         trans = conn.BeginTransaction();
-                        cmdQty.Connection = conn;
-                        cmdQty.Transaction = trans;
-                        db.AddInParameter(cmdQty, FIELD_RETAILORDERID, DbType.AnsiString, RetailOrderID);
+                        cmdGoods.Connection = conn;
+                        cmdGoods.Transaction = trans;
+                        db.AddInParameter(cmdGoods, FIELD_RETAILORDERID, DbType.AnsiString, RetailOrderID);
 
-                        cmdQty.ExecuteNonQuery();
+                        cmdGoods.ExecuteNonQuery();
                     }
 
                     #region 更新零售单商品数量调整明细
@@ -407,10 +407,10 @@ namespace Torvoza.Kingshop.NewDal
                 {
                     db.AddInParameter(cmd, FIELD_RETAILORDERID, DbType.AnsiString, retailOrderID);
                     db.AddInParameter(cmd, "UserNo", DbType.AnsiString, userNo);
-                    int cout = db.ExecuteNonQuery(cmd);
+                    int affectedRows = db.ExecuteNonQuery(cmd);
                     // ExecuteNonQuery reports affected rows summed over the batch, and -1 when no
                     // counted row change happens, so the SELECT -1 branch shows up here as -1.
-                    if (cout == -1)
+                    if (affectedRows == -1)
                     {
                         result.Code = -2;
                         result.Message = "零售订单【" + retailOrderID + "】不存在或者状态不是未处理";
