@@ -492,7 +492,7 @@ namespace Torvoza.Kingshop.NewDal
                         info.OAID = ConvertService.ConvertToString(drorder["OAID"]);
                         info.SendLimitDate = CustomConvert.ToDateTimeOrNull(drorder["SendLimitDate"]);
 
-                        info.DeliveryMode = (int?)CustomConvert.ToInt16OrNull(drorder["DeliveryMode"]);
+                        info.DeliveryMode = CustomConvert.ToInt16OrNull(drorder["DeliveryMode"]);
                         info.BuyerOpenId = drorder["BuyerOpenId"].ToString();
                         info.ParentEOrderID = drorder["ParentEOrderID"].ToString();
                         info.IsRestore = ConvertService.ConvertToBool(drorder["IsRestore"]);
