@@ -57,7 +57,7 @@ namespace Torvoza.Kingshop.NewDal
             bool isJDSplit = false;
             bool isShuuSplit = false;
             bool isOMSSplit = false;
-            bool explicitBusiness = Tool.ExistColumn(TABLE_KS2_RetailOrder, "MaiBusinessPerson");
+            bool existMaiBusinessPerson = Tool.ExistColumn(TABLE_KS2_RetailOrder, "MaiBusinessPerson");
 
             try
             {
@@ -92,7 +92,7 @@ namespace Torvoza.Kingshop.NewDal
                     sbSql.AppendLine("     ,a.VerificationCode,a.OAID,a.SendLimitDate,a.FenXiaoMan,a.SecondFenXiaoMan, a.DeliveryMode,A.BuyerOpenId, A.ParentEOrderID, A.IsRestore, A.LastSortingStockID ");
                     sbSql.AppendLine("     , A.PriorityDelivery, A.QualityCheckFlag, A.PackingRequirement, A.DeliveryToDoor, A.IsManual");
                     sbSql.AppendLine("     , A.Entrance, A.OutOrderNo, A.OutWaybillOrderCode, A.OutAppId, a.RemoteServiceType, a.ThirdParty_WarehouseCode");
-                    if (explicitBusiness)
+                    if (existMaiBusinessPerson)
                     {
                         sbSql.AppendLine(" ,A.MaiBusinessPerson");
                     }
@@ -228,21 +228,21 @@ namespace Torvoza.Kingshop.NewDal
                     // The shop's AccessThridPartType chooses the handling. Type "1" sets
                     // isJDSplit. Type "2" sets isShuuSplit only when the option KS_JushuitanMode
                     // is not "1". Type "6" sets isOMSSplit. Any other value splits locally only.
-                    DataRow dr_api_apiinfo = new KS2_Customer().GetApiInfo(customerid);
-                    if (dr_api_apiinfo != null)
+                    DataRow drApiInfo = new KS2_Customer().GetApiInfo(customerid);
+                    if (drApiInfo != null)
                     {
-                        if (ConvertService.ConvertToString(dr_api_apiinfo["AccessThridPartType"]) == "1")
+                        if (ConvertService.ConvertToString(drApiInfo["AccessThridPartType"]) == "1")
                         {
                             isJDSplit = true;
                         }
-                        else if (ConvertService.ConvertToString(dr_api_apiinfo["AccessThridPartType"]) == "2")
+                        else if (ConvertService.ConvertToString(drApiInfo["AccessThridPartType"]) == "2")
                         {
                             if (Fgs.DAL.OptionsSetNet.GetOptionDataByName("KS_JushuitanMode") != "1")
                             {
                                 isShuuSplit = true;
                             }
                         }
-                        else if (ConvertService.ConvertToString(dr_api_apiinfo["AccessThridPartType"]) == "6")
+                        else if (ConvertService.ConvertToString(drApiInfo["AccessThridPartType"]) == "6")
                         {
                             isOMSSplit = true;
                         }
@@ -508,7 +508,7 @@ namespace Torvoza.Kingshop.NewDal
                         info.OutAppId = ConvertService.ConvertToString(drorder["OutAppId"]);
                         info.remoteServiceType = ConvertService.ConvertToString(drorder["RemoteServiceType"]);
                         info.ThirdParty_WarehouseCode = ConvertService.ConvertToString(drorder["ThirdParty_WarehouseCode"]);
-                        if (explicitBusiness)
+                        if (existMaiBusinessPerson)
                         {
                             info.MaiBusinessPerson = ConvertService.ConvertToString(drorder["MaiBusinessPerson"]);
                         }
