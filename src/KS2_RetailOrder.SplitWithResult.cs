@@ -222,8 +222,8 @@ namespace Torvoza.Kingshop.NewDal
                     // 3.33, 3.33 and 3.34.
                     decimal splitorder_ave = Math.Round(splitorder_post / dtSplitOrder.Rows.Count, 2);
                     decimal allpostfee = 0;
-                    decimal allinter = 0;
-                    decimal allboun = 0;
+                    decimal allIntegral = 0;
+                    decimal allBouns = 0;
 
                     // The shop's AccessThridPartType chooses the handling. Type "1" sets
                     // isJDSplit. Type "2" sets isShuuSplit only when the option KS_JushuitanMode
@@ -473,8 +473,8 @@ namespace Torvoza.Kingshop.NewDal
                         // match the original exactly.
                         if (i == dtSplitOrder.Rows.Count - 1)
                         {
-                            info.Integral_Money = Math.Round(ConvertToDecimal(drorder["Integral_Money"]) - allinter, 2);
-                            info.Bouns_Money = Math.Round(ConvertToDecimal(drorder["Bouns_Money"]) - allboun, 2);
+                            info.Integral_Money = Math.Round(ConvertToDecimal(drorder["Integral_Money"]) - allIntegral, 2);
+                            info.Bouns_Money = Math.Round(ConvertToDecimal(drorder["Bouns_Money"]) - allBouns, 2);
                         }
                         else
                         {
@@ -484,9 +484,9 @@ namespace Torvoza.Kingshop.NewDal
                             // and postage 10 give a base of 100, so a part with 40 of goods gets
                             // 4.00.
                             info.Integral_Money = Math.Round(ConvertToDecimal(drorder["Integral_Money"]) * (ConvertToDecimal(drorder["PaymentAmount"]) - splitorder_post == 0 ? 0 : (allsum / (ConvertToDecimal(drorder["PaymentAmount"]) - splitorder_post))), 2);
-                            allinter += info.Integral_Money;
+                            allIntegral += info.Integral_Money;
                             info.Bouns_Money = Math.Round(ConvertToDecimal(drorder["Bouns_Money"]) * (ConvertToDecimal(drorder["PaymentAmount"]) - splitorder_post == 0 ? 0 : (allsum / (ConvertToDecimal(drorder["PaymentAmount"]) - splitorder_post))), 2);
-                            allboun += info.Bouns_Money;
+                            allBouns += info.Bouns_Money;
                         }
 
                         info.OAID = ConvertService.ConvertToString(drorder["OAID"]);
