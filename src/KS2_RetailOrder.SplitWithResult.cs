@@ -553,7 +553,7 @@ namespace Torvoza.Kingshop.NewDal
                         {
                             //生成拆分新单后更新原单为已拆分
                             string splitNewOrderIDs = string.Empty;
-                            List<string> mergedOrderID = new List<string>();
+                            List<string> splitNewOrderIDList = new List<string>();
 
                             sbSql.Length = 0;
                             // The original is marked split only after all new orders exist in the
@@ -582,7 +582,7 @@ namespace Torvoza.Kingshop.NewDal
                                 {
                                     while (dr.Read())
                                     {
-                                        mergedOrderID.Add(ConvertService.ConvertToString(dr[0]));
+                                        splitNewOrderIDList.Add(ConvertService.ConvertToString(dr[0]));
                                         splitNewOrderIDs = splitNewOrderIDs + "," + ConvertService.ConvertToString(dr[0]);
                                     }
                                 }
@@ -592,7 +592,7 @@ namespace Torvoza.Kingshop.NewDal
                             // One remark row is written per new order, batched in a single
                             // command. Parameter names carry the index k, and Operator and
                             // ModifyTime are shared by all rows.
-                            for (int k = 0; k < mergedOrderID.Count; k++)
+                            for (int k = 0; k < splitNewOrderIDList.Count; k++)
                             {
                                 sbSql.AppendLine("INSERT KS2_RetailOrderRemarkLog");
                                 sbSql.AppendLine("     (AutoID,RetailOrderID,Remark,Operator,ModifyTime)");
@@ -607,9 +607,9 @@ namespace Torvoza.Kingshop.NewDal
                                 using (DbCommand cmd = db.GetSqlStringCommand(sbSql.ToString()))
                                 {
                                     cmd.Connection = connection; cmd.Transaction = transaction;
-                                    for (int k = 0; k < mergedOrderID.Count; k++)
+                                    for (int k = 0; k < splitNewOrderIDList.Count; k++)
                                     {
-                                        string item = mergedOrderID[k];
+                                        string item = splitNewOrderIDList[k];
                                         db.AddInParameter(cmd, "RetailOrderID" + k, DbType.String, item);
                                         // The remark lists the sibling orders by removing this
                                         // order's own ID from the comma list, so stray commas can
