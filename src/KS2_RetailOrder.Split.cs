@@ -322,7 +322,7 @@ namespace Torvoza.Kingshop.NewDal
                     if (opCount == 0)
                     {
                         string pOrders = string.Empty;
-                        List<string> plist = new List<string>();
+                        List<string> childOrderIDs = new List<string>();
 
 
                         sql.Length = 0;
@@ -353,7 +353,7 @@ namespace Torvoza.Kingshop.NewDal
                             {
                                 while (dr.Read())
                                 {
-                                    plist.Add(RSCore.ConvertService.ConvertToString(dr[0]));
+                                    childOrderIDs.Add(RSCore.ConvertService.ConvertToString(dr[0]));
                                     pOrders += "," + RSCore.ConvertService.ConvertToString(dr[0]);
                                 }
                             }
@@ -362,7 +362,7 @@ namespace Torvoza.Kingshop.NewDal
 
 
                         sql.Length = 0;
-                        for (int k = 0; k < plist.Count; k++)
+                        for (int k = 0; k < childOrderIDs.Count; k++)
                         {
                             sql.AppendLine("INSERT KS2_RetailOrderRemarkLog");
                             sql.AppendLine("     (AutoID,RetailOrderID,Remark,Operator,ModifyTime)");
@@ -378,9 +378,9 @@ namespace Torvoza.Kingshop.NewDal
                         {
                             using (cmd = db.GetSqlStringCommand(sql.ToString()))
                             {
-                                for (int k = 0; k < plist.Count; k++)
+                                for (int k = 0; k < childOrderIDs.Count; k++)
                                 {
-                                    string item = plist[k];
+                                    string item = childOrderIDs[k];
                                     db.AddInParameter(cmd, "@ItemOrderID" + k, DbType.String, item);
                                     // The remark lists the sibling orders by taking this order's
                                     // number out of the comma list with Replace. This can leave
