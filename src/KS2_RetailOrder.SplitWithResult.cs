@@ -57,7 +57,7 @@ namespace Torvoza.Kingshop.NewDal
             bool isJDSplit = false;
             bool isShuuSplit = false;
             bool isOMSSplit = false;
-            bool explicitBusiness = Tool.ExistColumn(TABLE_KS2_RetailOrder, "MaiBusinessPerson");
+            bool existMaiBusinessPerson = Tool.ExistColumn(TABLE_KS2_RetailOrder, "MaiBusinessPerson");
 
             try
             {
@@ -92,7 +92,7 @@ namespace Torvoza.Kingshop.NewDal
                     sbSql.AppendLine("     ,a.VerificationCode,a.OAID,a.SendLimitDate,a.FenXiaoMan,a.SecondFenXiaoMan, a.DeliveryMode,A.BuyerOpenId, A.ParentEOrderID, A.IsRestore, A.LastSortingStockID ");
                     sbSql.AppendLine("     , A.PriorityDelivery, A.QualityCheckFlag, A.PackingRequirement, A.DeliveryToDoor, A.IsManual");
                     sbSql.AppendLine("     , A.Entrance, A.OutOrderNo, A.OutWaybillOrderCode, A.OutAppId, a.RemoteServiceType, a.ThirdParty_WarehouseCode");
-                    if (explicitBusiness)
+                    if (existMaiBusinessPerson)
                     {
                         sbSql.AppendLine(" ,A.MaiBusinessPerson");
                     }
@@ -222,27 +222,27 @@ namespace Torvoza.Kingshop.NewDal
                     // 3.33, 3.33 and 3.34.
                     decimal splitorder_ave = Math.Round(splitorder_post / dtSplitOrder.Rows.Count, 2);
                     decimal allpostfee = 0;
-                    decimal allinter = 0;
-                    decimal allboun = 0;
+                    decimal allIntegral = 0;
+                    decimal allBouns = 0;
 
                     // The shop's AccessThridPartType chooses the handling. Type "1" sets
                     // isJDSplit. Type "2" sets isShuuSplit only when the option KS_JushuitanMode
                     // is not "1". Type "6" sets isOMSSplit. Any other value splits locally only.
-                    DataRow dr_api_apiinfo = new KS2_Customer().GetApiInfo(customerid);
-                    if (dr_api_apiinfo != null)
+                    DataRow drApiInfo = new KS2_Customer().GetApiInfo(customerid);
+                    if (drApiInfo != null)
                     {
-                        if (ConvertService.ConvertToString(dr_api_apiinfo["AccessThridPartType"]) == "1")
+                        if (ConvertService.ConvertToString(drApiInfo["AccessThridPartType"]) == "1")
                         {
                             isJDSplit = true;
                         }
-                        else if (ConvertService.ConvertToString(dr_api_apiinfo["AccessThridPartType"]) == "2")
+                        else if (ConvertService.ConvertToString(drApiInfo["AccessThridPartType"]) == "2")
                         {
                             if (Fgs.DAL.OptionsSetNet.GetOptionDataByName("KS_JushuitanMode") != "1")
                             {
                                 isShuuSplit = true;
                             }
                         }
-                        else if (ConvertService.ConvertToString(dr_api_apiinfo["AccessThridPartType"]) == "6")
+                        else if (ConvertService.ConvertToString(drApiInfo["AccessThridPartType"]) == "6")
                         {
                             isOMSSplit = true;
                         }
@@ -473,8 +473,8 @@ namespace Torvoza.Kingshop.NewDal
                         // match the original exactly.
                         if (i == dtSplitOrder.Rows.Count - 1)
                         {
-                            info.Integral_Money = Math.Round(ConvertToDecimal(drorder["Integral_Money"]) - allinter, 2);
-                            info.Bouns_Money = Math.Round(ConvertToDecimal(drorder["Bouns_Money"]) - allboun, 2);
+                            info.Integral_Money = Math.Round(ConvertToDecimal(drorder["Integral_Money"]) - allIntegral, 2);
+                            info.Bouns_Money = Math.Round(ConvertToDecimal(drorder["Bouns_Money"]) - allBouns, 2);
                         }
                         else
                         {
@@ -484,15 +484,15 @@ namespace Torvoza.Kingshop.NewDal
                             // and postage 10 give a base of 100, so a part with 40 of goods gets
                             // 4.00.
                             info.Integral_Money = Math.Round(ConvertToDecimal(drorder["Integral_Money"]) * (ConvertToDecimal(drorder["PaymentAmount"]) - splitorder_post == 0 ? 0 : (allsum / (ConvertToDecimal(drorder["PaymentAmount"]) - splitorder_post))), 2);
-                            allinter += info.Integral_Money;
+                            allIntegral += info.Integral_Money;
                             info.Bouns_Money = Math.Round(ConvertToDecimal(drorder["Bouns_Money"]) * (ConvertToDecimal(drorder["PaymentAmount"]) - splitorder_post == 0 ? 0 : (allsum / (ConvertToDecimal(drorder["PaymentAmount"]) - splitorder_post))), 2);
-                            allboun += info.Bouns_Money;
+                            allBouns += info.Bouns_Money;
                         }
 
                         info.OAID = ConvertService.ConvertToString(drorder["OAID"]);
                         info.SendLimitDate = CustomConvert.ToDateTimeOrNull(drorder["SendLimitDate"]);
 
-                        info.DeliveryMode = (int?)CustomConvert.ToInt16OrNull(drorder["DeliveryMode"]);
+                        info.DeliveryMode = CustomConvert.ToInt16OrNull(drorder["DeliveryMode"]);
                         info.BuyerOpenId = drorder["BuyerOpenId"].ToString();
                         info.ParentEOrderID = drorder["ParentEOrderID"].ToString();
                         info.IsRestore = ConvertService.ConvertToBool(drorder["IsRestore"]);
@@ -508,7 +508,7 @@ namespace Torvoza.Kingshop.NewDal
                         info.OutAppId = ConvertService.ConvertToString(drorder["OutAppId"]);
                         info.remoteServiceType = ConvertService.ConvertToString(drorder["RemoteServiceType"]);
                         info.ThirdParty_WarehouseCode = ConvertService.ConvertToString(drorder["ThirdParty_WarehouseCode"]);
-                        if (explicitBusiness)
+                        if (existMaiBusinessPerson)
                         {
                             info.MaiBusinessPerson = ConvertService.ConvertToString(drorder["MaiBusinessPerson"]);
                         }
@@ -553,7 +553,7 @@ namespace Torvoza.Kingshop.NewDal
                         {
                             //生成拆分新单后更新原单为已拆分
                             string splitNewOrderIDs = string.Empty;
-                            List<string> mergedOrderID = new List<string>();
+                            List<string> splitNewOrderIDList = new List<string>();
 
                             sbSql.Length = 0;
                             // The original is marked split only after all new orders exist in the
@@ -582,7 +582,7 @@ namespace Torvoza.Kingshop.NewDal
                                 {
                                     while (dr.Read())
                                     {
-                                        mergedOrderID.Add(ConvertService.ConvertToString(dr[0]));
+                                        splitNewOrderIDList.Add(ConvertService.ConvertToString(dr[0]));
                                         splitNewOrderIDs = splitNewOrderIDs + "," + ConvertService.ConvertToString(dr[0]);
                                     }
                                 }
@@ -592,7 +592,7 @@ namespace Torvoza.Kingshop.NewDal
                             // One remark row is written per new order, batched in a single
                             // command. Parameter names carry the index k, and Operator and
                             // ModifyTime are shared by all rows.
-                            for (int k = 0; k < mergedOrderID.Count; k++)
+                            for (int k = 0; k < splitNewOrderIDList.Count; k++)
                             {
                                 sbSql.AppendLine("INSERT KS2_RetailOrderRemarkLog");
                                 sbSql.AppendLine("     (AutoID,RetailOrderID,Remark,Operator,ModifyTime)");
@@ -607,9 +607,9 @@ namespace Torvoza.Kingshop.NewDal
                                 using (DbCommand cmd = db.GetSqlStringCommand(sbSql.ToString()))
                                 {
                                     cmd.Connection = connection; cmd.Transaction = transaction;
-                                    for (int k = 0; k < mergedOrderID.Count; k++)
+                                    for (int k = 0; k < splitNewOrderIDList.Count; k++)
                                     {
-                                        string item = mergedOrderID[k];
+                                        string item = splitNewOrderIDList[k];
                                         db.AddInParameter(cmd, "RetailOrderID" + k, DbType.String, item);
                                         // The remark lists the sibling orders by removing this
                                         // order's own ID from the comma list, so stray commas can
