@@ -120,7 +120,7 @@ namespace Torvoza.Kingshop.NewDal
 
                 //临时取出应赠送的商品记录和值
                 string tbGoodsHandSendSetting = DatabaseService.NewTempTableName();
-                string tbGoodsHandSendSetting2 = DatabaseService.NewTempTableName();
+                string tbSentGoodsHandSendSetting = DatabaseService.NewTempTableName();
                 sbSQL.Length = 0;
                 sbSQL.AppendLine("DECLARE @SendGoodsLevel varchar(50)");
                 sbSQL.AppendLine(" SELECT TOP(1) @SendGoodsLevel = A.Data ");
@@ -226,7 +226,7 @@ namespace Torvoza.Kingshop.NewDal
                     // re-created with the same values still counts as already sent. The buyer is
                     // identified by BuyerNo, BuyerNoStringIndex or BuyerOpenId, looked up on
                     // either the order table or the temp order table.
-                    sbSQL.AppendLine("INTO [" + tbGoodsHandSendSetting2 + "]");
+                    sbSQL.AppendLine("INTO [" + tbSentGoodsHandSendSetting + "]");
                     sbSQL.AppendLine("FROM KS2_GoodsHandSendSetting a");
                     sbSQL.AppendLine("INNER JOIN KS2_GoodsHandSendLog B ON A.[Type] = B.[Type] AND ISNULL(A.BuyBarcode,'') = ISNULL(B.BuyBarcode,'')");
                     sbSQL.AppendLine("AND A.SendBarcode = B.SendBarcode AND A.KSCustomer_ID = B.KSCustomer_ID");
@@ -239,8 +239,8 @@ namespace Torvoza.Kingshop.NewDal
                     sbSQL.AppendLine(" OR (ISNULL(ISNULL(C.BuyerOpenId,D.BuyerOpenId),'')<>'' AND  ISNULL(ISNULL(C.BuyerOpenId,D.BuyerOpenId),'') = @BuyerOpenId)   )");
                     sbSQL.AppendLine("GROUP BY A.ID");
                     sbSQL.AppendLine(" DELETE A FROM  [" + tbGoodsHandSendSetting + "] A ");
-                    sbSQL.AppendLine(" WHERE EXISTS(SELECT 1 FROM [" + tbGoodsHandSendSetting2 + "] CA WHERE A.ID = CA.ID)");
-                    sbSQL.AppendLine(" DROP TABLE [" + tbGoodsHandSendSetting2 + "]");
+                    sbSQL.AppendLine(" WHERE EXISTS(SELECT 1 FROM [" + tbSentGoodsHandSendSetting + "] CA WHERE A.ID = CA.ID)");
+                    sbSQL.AppendLine(" DROP TABLE [" + tbSentGoodsHandSendSetting + "]");
                 }
 
                 //买N送N 一个商品只交易一次
