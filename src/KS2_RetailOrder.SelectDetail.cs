@@ -248,7 +248,7 @@ namespace Torvoza.Kingshop.NewDal
                     // cannot be passed as a parameter.
                     string sql = "SELECT @RetailOrderID AS RetailOrderID INTO [" + tmpTableName + "]";
 
-                    using (DbCommand dbCommand = db.GetSqlStringCommand(sql.ToString()))
+                    using (DbCommand dbCommand = db.GetSqlStringCommand(sql))
                     {
                         dbCommand.Connection = dbConn;
 
@@ -603,7 +603,7 @@ namespace Torvoza.Kingshop.NewDal
                     // in no row. The notice step then finds no order to look up.
                     string sql = "SELECT " + (string.IsNullOrWhiteSpace(retailOrderID) ? " TOP 0 " : "") + " @RetailOrderID AS RetailOrderID INTO [" + tmpTableName + "]";
 
-                    using (DbCommand dbCommand = db.GetSqlStringCommand(sql.ToString()))
+                    using (DbCommand dbCommand = db.GetSqlStringCommand(sql))
                     {
                         dbCommand.Connection = dbConn;
 
