@@ -17,13 +17,13 @@ namespace Torvoza.Kingshop.NewDal
         /// </summary>
         private DbCommand GetUpdateCommand_RetailOrder()
         {
-            bool exsitOnlyDeliveryPostFee = false;
+            bool existOnlyDeliveryPostFee = false;
             // The IsOnlyDeliveryPostFee column is probed at run time instead of being assumed. The
             // same code then works against tables with and without that column. The SET clause and
             // the parameter list both depend on this one flag, so they never disagree.
             if (Torvoza.Fgs.DAL.Generic.ExistColumn(TABLE_KS2_RetailOrder, "IsOnlyDeliveryPostFee"))
             {
-                exsitOnlyDeliveryPostFee = true;
+                existOnlyDeliveryPostFee = true;
             }
 
             StringBuilder body = new StringBuilder();
@@ -73,7 +73,7 @@ namespace Torvoza.Kingshop.NewDal
             // This clause must stay behind the same flag as the matching parameter further down.
             // If the column is named here while it is missing from the table, the statement fails
             // on the server.
-            if (exsitOnlyDeliveryPostFee)
+            if (existOnlyDeliveryPostFee)
             {
                 body.AppendLine("                          , [IsOnlyDeliveryPostFee]    = @IsOnlyDeliveryPostFee");
             }
@@ -149,7 +149,7 @@ namespace Torvoza.Kingshop.NewDal
                 // This is the parameter half of the conditional column. The same flag that added
                 // the SET clause decides it, so for tables without the column neither part is
                 // present.
-                if (exsitOnlyDeliveryPostFee)
+                if (existOnlyDeliveryPostFee)
                 {
                     // This is the only order-level flag here sent as DbType.Boolean, together with
                     // IsManual below. The other flags above go as AnsiString.
