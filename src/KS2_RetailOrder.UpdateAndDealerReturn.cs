@@ -114,7 +114,7 @@ namespace Torvoza.Kingshop.NewDal
                     // rolled back. Disposing the connection without a commit discards the work.
                     DbTransaction tran = conn.BeginTransaction();
 
-                    using (DbCommand cmd = this.db.GetSqlStringCommand(commandStr.ToString()))
+                    using (DbCommand cmd = this.db.GetSqlStringCommand(commandStr))
                     {
                         cmd.Transaction = tran;
                         cmd.Connection = conn;
@@ -157,7 +157,7 @@ namespace Torvoza.Kingshop.NewDal
                 // is logged and then rethrown as it is.
                 if (GlobalStaticVariable.LogIdentity != LogIdentityEnums.UserSide)
                 {
-                    Log.Instance.SaveLog("KS2_RetailOrder(DynamicUpdateRetailOrderByRetailOrderId)", ex, commandStr.ToString());
+                    Log.Instance.SaveLog("KS2_RetailOrder(DynamicUpdateRetailOrderByRetailOrderId)", ex, commandStr);
                 }
                 else
                 {
@@ -227,7 +227,7 @@ namespace Torvoza.Kingshop.NewDal
             }
             catch (Exception ex)
             {
-                Log.Instance.SaveLog("KS2_RetailOrder(GetRetailOrderByCheckid)", ex, strSql.ToString());
+                Log.Instance.SaveLog("KS2_RetailOrder(GetRetailOrderByCheckid)", ex, strSql);
                 throw ex;
             }
         }
