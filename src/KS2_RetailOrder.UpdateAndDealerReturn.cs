@@ -220,8 +220,7 @@ namespace Torvoza.Kingshop.NewDal
                     {
                         cmd.Connection = conn;
                         db.AddInParameter(cmd, "Checkid", DbType.AnsiString, checkid);
-                        DataTable dt = db.ExecuteDataSet(cmd).Tables[0];
-                        return dt;
+                        return db.ExecuteDataSet(cmd).Tables[0];
                     }
                 }
             }
