@@ -43,8 +43,8 @@ namespace Torvoza.Kingshop.NewDal
         /// <param name="old">要更新的零售单信息(如传入此参数,操作将节省查询零售单信息的SQL操作)</param>
         public void DynamicUpdateRetailOrderByRetailOrderId(string json, string userNo, string retailOrderId = null, DataRow old = null)
         {
-            var obj = JsonConvert.DeserializeObject(json) as JObject;
-            var _retailOrderId = CustomConvert.ToString(obj.GetValue(@"RetailOrderId", StringComparison.OrdinalIgnoreCase));
+            var jsonObject = JsonConvert.DeserializeObject(json) as JObject;
+            var _retailOrderId = CustomConvert.ToString(jsonObject.GetValue(@"RetailOrderId", StringComparison.OrdinalIgnoreCase));
             if (string.IsNullOrEmpty(_retailOrderId))
             {
                 _retailOrderId = retailOrderId;
@@ -67,7 +67,7 @@ namespace Torvoza.Kingshop.NewDal
 
             var parameters = new List<KeyValuePair<string, string>>();
             string commandStr = @"Update KS2_RetailOrder Set ";
-            foreach (var item in obj)
+            foreach (var item in jsonObject)
             {
                 if (item.Key.ToUpper() != @"RetailOrderId".ToUpper())
                 {
