@@ -737,15 +737,15 @@ namespace Torvoza.Kingshop.NewDal
         /// <returns></returns>
         public static string GetnegativeSizeField(int intSizeCount, string Prev, string AsName)
         {
-            string GetnegativeSizeField = "";
+            string sizeFields = "";
             // For count 2, prefix "" and alias "", this builds ",-ISNULL(S1, 0) AS
             // 'S1',-ISNULL(S2, 0) AS 'S2'", and the leading comma is then removed.
             for (int SizeLoop = 1; SizeLoop <= intSizeCount; SizeLoop++)
             {
-                GetnegativeSizeField += ",-ISNULL(" + Prev + "S" + SizeLoop.ToString() + ", 0) AS '" + AsName + "S" + SizeLoop.ToString() + "'";
+                sizeFields += ",-ISNULL(" + Prev + "S" + SizeLoop.ToString() + ", 0) AS '" + AsName + "S" + SizeLoop.ToString() + "'";
             }
             // When the count is zero or negative, the string is empty and Remove throws.
-            return GetnegativeSizeField.Remove(0, 1);
+            return sizeFields.Remove(0, 1);
         }
         #endregion
 
