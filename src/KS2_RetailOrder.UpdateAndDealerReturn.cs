@@ -43,8 +43,8 @@ namespace Torvoza.Kingshop.NewDal
         /// <param name="old">要更新的零售单信息(如传入此参数,操作将节省查询零售单信息的SQL操作)</param>
         public void DynamicUpdateRetailOrderByRetailOrderId(string json, string userNo, string retailOrderId = null, DataRow old = null)
         {
-            var obj = JsonConvert.DeserializeObject(json) as JObject;
-            var _retailOrderId = CustomConvert.ToString(obj.GetValue(@"RetailOrderId", StringComparison.OrdinalIgnoreCase));
+            var jsonObject = JsonConvert.DeserializeObject(json) as JObject;
+            var _retailOrderId = CustomConvert.ToString(jsonObject.GetValue(@"RetailOrderId", StringComparison.OrdinalIgnoreCase));
             if (string.IsNullOrEmpty(_retailOrderId))
             {
                 _retailOrderId = retailOrderId;
@@ -67,7 +67,7 @@ namespace Torvoza.Kingshop.NewDal
 
             var parameters = new List<KeyValuePair<string, string>>();
             string commandStr = @"Update KS2_RetailOrder Set ";
-            foreach (var item in obj)
+            foreach (var item in jsonObject)
             {
                 if (item.Key.ToUpper() != @"RetailOrderId".ToUpper())
                 {
@@ -114,7 +114,7 @@ namespace Torvoza.Kingshop.NewDal
                     // rolled back. Disposing the connection without a commit discards the work.
                     DbTransaction tran = conn.BeginTransaction();
 
-                    using (DbCommand cmd = this.db.GetSqlStringCommand(commandStr.ToString()))
+                    using (DbCommand cmd = this.db.GetSqlStringCommand(commandStr))
                     {
                         cmd.Transaction = tran;
                         cmd.Connection = conn;
@@ -157,7 +157,7 @@ namespace Torvoza.Kingshop.NewDal
                 // is logged and then rethrown as it is.
                 if (GlobalStaticVariable.LogIdentity != LogIdentityEnums.UserSide)
                 {
-                    Log.Instance.SaveLog("KS2_RetailOrder(DynamicUpdateRetailOrderByRetailOrderId)", ex, commandStr.ToString());
+                    Log.Instance.SaveLog("KS2_RetailOrder(DynamicUpdateRetailOrderByRetailOrderId)", ex, commandStr);
                 }
                 else
                 {
@@ -220,14 +220,13 @@ namespace Torvoza.Kingshop.NewDal
                     {
                         cmd.Connection = conn;
                         db.AddInParameter(cmd, "Checkid", DbType.AnsiString, checkid);
-                        DataTable dt = db.ExecuteDataSet(cmd).Tables[0];
-                        return dt;
+                        return db.ExecuteDataSet(cmd).Tables[0];
                     }
                 }
             }
             catch (Exception ex)
             {
-                Log.Instance.SaveLog("KS2_RetailOrder(GetRetailOrderByCheckid)", ex, strSql.ToString());
+                Log.Instance.SaveLog("KS2_RetailOrder(GetRetailOrderByCheckid)", ex, strSql);
                 throw ex;
             }
         }
@@ -738,15 +737,15 @@ namespace Torvoza.Kingshop.NewDal
         /// <returns></returns>
         public static string GetnegativeSizeField(int intSizeCount, string Prev, string AsName)
         {
-            string GetnegativeSizeField = "";
+            string sizeFields = "";
             // For count 2, prefix "" and alias "", this builds ",-ISNULL(S1, 0) AS
             // 'S1',-ISNULL(S2, 0) AS 'S2'", and the leading comma is then removed.
             for (int SizeLoop = 1; SizeLoop <= intSizeCount; SizeLoop++)
             {
-                GetnegativeSizeField += ",-ISNULL(" + Prev + "S" + SizeLoop.ToString() + ", 0) AS '" + AsName + "S" + SizeLoop.ToString() + "'";
+                sizeFields += ",-ISNULL(" + Prev + "S" + SizeLoop.ToString() + ", 0) AS '" + AsName + "S" + SizeLoop.ToString() + "'";
             }
             // When the count is zero or negative, the string is empty and Remove throws.
-            return GetnegativeSizeField.Remove(0, 1);
+            return sizeFields.Remove(0, 1);
         }
         #endregion
 
