@@ -626,12 +626,12 @@ namespace Torvoza.Kingshop.NewDal
                         for (int i = 0; i < ds.Tables[0].Rows.Count; i++)
                         {
                             DataRow dr = ds.Tables[0].Rows[i];
-                            decimal feeBalanceNew = 0;//更新后单个商品总计
-                            decimal feeNoTax = 0;//更新后单个商品价格
+                            decimal discountPrice = 0;//更新后单个商品总计
+                            decimal lineTotalFee = 0;//更新后单个商品价格
                             if (i == ds.Tables[0].Rows.Count - 1)//最后一个商品=总计-之前商品的总价
                             {
-                                feeNoTax = totalFee - totalLastProductAmount;
-                                feeBalanceNew = Math.Round((feeNoTax) / Convert.ToInt32(dr["Quantity"]), 2);
+                                lineTotalFee = totalFee - totalLastProductAmount;
+                                discountPrice = Math.Round((lineTotalFee) / Convert.ToInt32(dr["Quantity"]), 2);
                             }
                             else
                             {
@@ -640,12 +640,12 @@ namespace Torvoza.Kingshop.NewDal
                                 // unit price of 50.00, an amount of 100.00, a total amount of
                                 // 200.00, a goods total of 150.00 and a quantity of 2, this gives
                                 // 50 − 100/200 × 50 / 2 = 37.50. The line total is then 75.00.
-                                feeBalanceNew = Convert.ToDecimal(dr["UnitPrice"]) - Convert.ToDecimal(dr["Amount"]) / totalAmount * (totalAmount - totalFee) / Convert.ToInt32(dr["Quantity"]);
-                                feeBalanceNew = Math.Round(feeBalanceNew, 2);
+                                discountPrice = Convert.ToDecimal(dr["UnitPrice"]) - Convert.ToDecimal(dr["Amount"]) / totalAmount * (totalAmount - totalFee) / Convert.ToInt32(dr["Quantity"]);
+                                discountPrice = Math.Round(discountPrice, 2);
                                 // Rounding the unit price first and then multiplying keeps each
                                 // stored line total equal to its stored price times its quantity.
-                                feeNoTax = Math.Round(feeBalanceNew * Convert.ToInt32(dr["Quantity"]), 2);
-                                totalLastProductAmount += feeNoTax;
+                                lineTotalFee = Math.Round(discountPrice * Convert.ToInt32(dr["Quantity"]), 2);
+                                totalLastProductAmount += lineTotalFee;
                             }
                             sql.Length = 0;
                             sql.AppendLine("UPDATE [" + tempTableName2 + "] ");
@@ -656,8 +656,8 @@ namespace Torvoza.Kingshop.NewDal
                             sql.AppendLine("WHERE BarCode=@BarCode");
                             using (dc = db.GetSqlStringCommand(sql.ToString()))
                             {
-                                db.AddInParameter(dc, "DiscountPrice", DbType.Decimal, feeBalanceNew);
-                                db.AddInParameter(dc, "TotalFee", DbType.Decimal, feeNoTax);
+                                db.AddInParameter(dc, "DiscountPrice", DbType.Decimal, discountPrice);
+                                db.AddInParameter(dc, "TotalFee", DbType.Decimal, lineTotalFee);
                                 db.AddInParameter(dc, "BarCode", DbType.AnsiString, dr["BarCode"]);
                                 dc.Connection = conn;
                                 dc.Transaction = trans;
