@@ -74,7 +74,7 @@ namespace Torvoza.Kingshop.NewDal
         /// <param name="dtRetailOrder"></param>
         /// <param name="dtRetailOrderGoods"></param>
         public void RetailOrderGoodsAddGifts(Microsoft.Practices.EnterpriseLibrary.Data.Database db, DbConnection conn, DbTransaction trans
-            , string retailOrderID, string tbRetailOrderGoods, string tbUseSotck, DataTable dtRetailOrder, DataTable dtRetailOrderGoods)
+            , string retailOrderID, string tbRetailOrderGoods, string tbUseStock, DataTable dtRetailOrder, DataTable dtRetailOrderGoods)
         {
             // Assumes dtRetailOrder holds at least one row and reads only the first.
             string KSCustomer_ID = dtRetailOrder.Rows[0]["KSCustomer_ID"].ToString();
@@ -140,7 +140,7 @@ namespace Torvoza.Kingshop.NewDal
                 {
                     // SUM over an empty stock table gives NULL, and NULL <= 0 is not true, so only
                     // a non-empty table with a total of zero or less stops the batch here.
-                    sbSQL.AppendLine("   SELECT @SendCount = SUM(Quantity) FROM " + tbUseSotck);
+                    sbSQL.AppendLine("   SELECT @SendCount = SUM(Quantity) FROM " + tbUseStock);
                     sbSQL.AppendLine("   IF @SendCount <= 0");
                     sbSQL.AppendLine("   BEGIN");
                     sbSQL.AppendLine("     RETURN ");
@@ -301,13 +301,13 @@ namespace Torvoza.Kingshop.NewDal
                     // are sent.
                     sbSQL.AppendLine("UPDATE A SET SendQuantity= CASE WHEN B.Quantity>A.SendQuantity THEN A.SendQuantity ELSE B.Quantity END");
                     sbSQL.AppendLine("FROM " + tbGoodsHandSendSetting + " A");
-                    sbSQL.AppendLine("INNER JOIN " + tbUseSotck + " B");
+                    sbSQL.AppendLine("INNER JOIN " + tbUseStock + " B");
                     sbSQL.AppendLine("ON B.Barcode=A.SendBarcode");
                     sbSQL.AppendLine();
                     // Gifts whose barcode has no stock row are dropped, as are gifts capped to
                     // zero or less.
                     sbSQL.AppendLine("DELETE A FROM " + tbGoodsHandSendSetting + " A");
-                    sbSQL.AppendLine("WHERE NOT EXISTS(SELECT 1 FROM "+ tbUseSotck+ " WHERE Barcode=A.SendBarcode)");
+                    sbSQL.AppendLine("WHERE NOT EXISTS(SELECT 1 FROM "+ tbUseStock+ " WHERE Barcode=A.SendBarcode)");
                     sbSQL.AppendLine();
                     sbSQL.AppendLine("DELETE  FROM " + tbGoodsHandSendSetting);
                     sbSQL.AppendLine("WHERE SendQuantity< = 0");
@@ -315,7 +315,7 @@ namespace Torvoza.Kingshop.NewDal
                     // Reduces the stock table by what is given here, so later use of the same
                     // table sees the reduced amounts.
                     sbSQL.AppendLine("UPDATE A SET Quantity=A.Quantity-B.SendQuantity");
-                    sbSQL.AppendLine("FROM " + tbUseSotck + " A");
+                    sbSQL.AppendLine("FROM " + tbUseStock + " A");
                     sbSQL.AppendLine("INNER JOIN "+ tbGoodsHandSendSetting + " B");
                     sbSQL.AppendLine("ON A.Barcode=B.SendBarcode");
                 }

@@ -223,7 +223,7 @@ namespace Torvoza.Kingshop.NewDal
                     decimal splitorder_ave = Math.Round(splitorder_post / dtSplitOrder.Rows.Count, 2);
                     decimal allpostfee = 0;
                     decimal allIntegral = 0;
-                    decimal allBouns = 0;
+                    decimal allBonus = 0;
 
                     // The shop's AccessThridPartType chooses the handling. Type "1" sets
                     // isJDSplit. Type "2" sets isShuuSplit only when the option KS_JushuitanMode
@@ -474,7 +474,7 @@ namespace Torvoza.Kingshop.NewDal
                         if (i == dtSplitOrder.Rows.Count - 1)
                         {
                             info.Integral_Money = Math.Round(ConvertToDecimal(drorder["Integral_Money"]) - allIntegral, 2);
-                            info.Bouns_Money = Math.Round(ConvertToDecimal(drorder["Bouns_Money"]) - allBouns, 2);
+                            info.Bouns_Money = Math.Round(ConvertToDecimal(drorder["Bouns_Money"]) - allBonus, 2);
                         }
                         else
                         {
@@ -486,7 +486,7 @@ namespace Torvoza.Kingshop.NewDal
                             info.Integral_Money = Math.Round(ConvertToDecimal(drorder["Integral_Money"]) * (ConvertToDecimal(drorder["PaymentAmount"]) - splitorder_post == 0 ? 0 : (allsum / (ConvertToDecimal(drorder["PaymentAmount"]) - splitorder_post))), 2);
                             allIntegral += info.Integral_Money;
                             info.Bouns_Money = Math.Round(ConvertToDecimal(drorder["Bouns_Money"]) * (ConvertToDecimal(drorder["PaymentAmount"]) - splitorder_post == 0 ? 0 : (allsum / (ConvertToDecimal(drorder["PaymentAmount"]) - splitorder_post))), 2);
-                            allBouns += info.Bouns_Money;
+                            allBonus += info.Bouns_Money;
                         }
 
                         info.OAID = ConvertService.ConvertToString(drorder["OAID"]);

@@ -766,12 +766,12 @@ namespace Torvoza.Kingshop.NewDal
                 // it as it is, and only the rows that match the temp table are changed.
                 using (con = db.CreateConnection())
                 {
-                    string tempTable1Name = DatabaseService.DataTableToSqlTmpTable(db, con, dsAddressInfo.Tables[0]);
+                    string tempTableName = DatabaseService.DataTableToSqlTmpTable(db, con, dsAddressInfo.Tables[0]);
 
                     strSql.Length = 0;
                     strSql.AppendLine(@"UPDATE A SET A.ReceiverState = B.ReceiverState, A.ReceiverCity = B.ReceiverCity, A.ReceiverDistrict = B.ReceiverDistrict, A.ReceiverStreet = B.ReceiverStreet, A.ReceiverAddress = B.ReceiverAddress, A.ReceiverAddressEncrypt = B.ReceiverAddressEncrypt, A.ReceiverAddressStringIndex = B.ReceiverAddressStringIndex");
                     strSql.AppendLine(@"FROM [KS2_RetailOrder] A");
-                    strSql.AppendLine(@"INNER JOIN [" + tempTable1Name + @"] B ON A.RetailOrderID = B.RetailOrderID");
+                    strSql.AppendLine(@"INNER JOIN [" + tempTableName + @"] B ON A.RetailOrderID = B.RetailOrderID");
                     using (cmd = db.GetSqlStringCommand(strSql.ToString()))
                     {
                         cmd.Connection = con;

@@ -37,7 +37,7 @@ namespace Torvoza.Kingshop.NewDal
                 // Optional column. The same flag controls the column list, the VALUES list and the
                 // parameter further down, and all three must stay in step. If one is changed
                 // without the others, the INSERT has mismatched column and value counts.
-                bool hasMaiBusinessPerson = NewDal.Tool.ExistColumn(TABLE_KS2_RetailOrder, "MaiBusinessPerson");
+                bool existMaiBusinessPerson = NewDal.Tool.ExistColumn(TABLE_KS2_RetailOrder, "MaiBusinessPerson");
                 
                 //生成单号
                 string id = IDHelper.GetBillNo(db, conn, trans, "O", TABLE_KS2_RetailOrder, FIELD_RETAILORDERID, "", 11);
@@ -183,7 +183,7 @@ namespace Torvoza.Kingshop.NewDal
                 sql.AppendLine("    , RemoteServiceType");
                 sql.AppendLine("    , ThirdParty_WarehouseCode");
 
-                if (hasMaiBusinessPerson)
+                if (existMaiBusinessPerson)
                 {
                     sql.AppendLine("   , MaiBusinessPerson");
                 }
@@ -284,7 +284,7 @@ namespace Torvoza.Kingshop.NewDal
                 sql.AppendLine("                            ,@OutAppId");
                 sql.AppendLine("                             , @RemoteServiceType");
                 sql.AppendLine("                             , @ThirdParty_WarehouseCode");
-                if (hasMaiBusinessPerson)
+                if (existMaiBusinessPerson)
                 {
                     sql.AppendLine("                             , @MaiBusinessPerson");
                 }
@@ -460,7 +460,7 @@ namespace Torvoza.Kingshop.NewDal
                     db.AddInParameter(dc, "OutAppId", DbType.AnsiString, info.OutAppId);
                     db.AddInParameter(dc, "RemoteServiceType", DbType.AnsiString, info.remoteServiceType);
                     db.AddInParameter(dc, "ThirdParty_WarehouseCode", DbType.AnsiString, info.ThirdParty_WarehouseCode);
-                    if (hasMaiBusinessPerson)
+                    if (existMaiBusinessPerson)
                     {
                         db.AddInParameter(dc, "MaiBusinessPerson", DbType.AnsiString, info.MaiBusinessPerson);
                     }
@@ -626,8 +626,8 @@ namespace Torvoza.Kingshop.NewDal
                         for (int i = 0; i < ds.Tables[0].Rows.Count; i++)
                         {
                             DataRow dr = ds.Tables[0].Rows[i];
-                            decimal discountPrice = 0;//更新后单个商品总计
-                            decimal lineTotalFee = 0;//更新后单个商品价格
+                            decimal discountPrice = 0;//更新后单个商品价格
+                            decimal lineTotalFee = 0;//更新后单个商品总计
                             if (i == ds.Tables[0].Rows.Count - 1)//最后一个商品=总计-之前商品的总价
                             {
                                 lineTotalFee = totalFee - totalLastProductAmount;
