@@ -166,7 +166,7 @@ namespace Torvoza.Kingshop.NewDal
                             // Postage is split evenly by the number of new orders, not by goods
                             // value, and each part is rounded to 2 decimals before being added to
                             // the running total.
-                            model.PostFee = Math.Round(ConvertToDecimal(dataRow["PostFee"]) / (decimal)dt.Rows.Count, 2);
+                            model.PostFee = Math.Round(ConvertToDecimal(dataRow["PostFee"]) / dt.Rows.Count, 2);
                             totalPostFee += model.PostFee;
                         }
                         model.PayTime = ConvertToDateTime(dataRow["PayTime"]);
